@@ -1,0 +1,8 @@
+using Avalonia.Controls;
+
+namespace Crosscurrent.Launcher
+{
+    public partial class MainWindow : Window
+    {
+    }
+}
