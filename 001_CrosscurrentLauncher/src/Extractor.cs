@@ -11,6 +11,9 @@ public static class Extractor
 {
     public static string CacheDir(string gen) => AppPaths.CacheDir(gen);
 
+    /// True when an in-process engine or the extract script is available.
+    public static bool Available => Extractors.Gens.Any(Extractors.Has) || Command() is not null;
+
     /// The CROSSCURRENT_EXTRACTOR override is split on spaces into program and leading args; otherwise the
     /// first scripts/extract.py found walking up from the app folder is run with python.
     public static (string FileName, string[] PrefixArgs)? Command()

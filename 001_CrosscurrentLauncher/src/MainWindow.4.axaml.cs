@@ -11,10 +11,8 @@ namespace Crosscurrent.Launcher;
 
 public partial class MainWindow : Window
 {
-    enum State { NoGame, Update, Ready, Busy }
-
     // ── Server status panel (presence only) ──────────────────────────────
-    async System.Threading.Tasks.Task LoadStatusAsync()
+    async System.Threading.Tasks.Task LoadStatus()
     {
         string hex; string label; string msg;
         int? travelers = null;

@@ -22,7 +22,7 @@ namespace Crosscurrent.Launcher
         private const string SupportUrl = "https://crosscurrent.example/support";
         private readonly Api api;
         private CancellationTokenSource? loginCts;
-        private readonly Dictionary<string, (Control view, Button? nav)> pages;
+        private readonly Dictionary<string, (Control page, Button? nav)> pages;
         private Manifest? pending;
         private readonly Config cfg = Config.Load();
         private readonly Session session = Session.Load();
@@ -133,7 +133,7 @@ namespace Crosscurrent.Launcher
             // render priority to get real sizes for the scale and offset maths below.
             if (SplashLogo.Bounds.Width == 0) await Dispatcher.UIThread.InvokeAsync(() => { }, DispatcherPriority.Render);
             double lw = SplashLogo.Bounds.Width, lh = SplashLogo.Bounds.Height;
-            _ = Motion.Tween(this, 700, Motion.OutCubic, p => SplashStatus.Opacity = p, delay: 350);
+            _ = Motion.Tween(this, 700, Motion.OutCubic, p => SplashStatus.Opacity = p, delayMs: 350);
 
             await Motion.Tween(this, 1000, Motion.OutQuint, p =>
             {
@@ -163,7 +163,7 @@ namespace Crosscurrent.Launcher
             var blur = (BlurEffect)Hero.Effect!;
             _ = Motion.Tween(this, 260, Motion.OutCubic, p => SplashStatus.Opacity = 1 - p);
             _ = Motion.Tween(this, 700, Motion.OutCubic, p => Ripples.Opacity = 1 - p);
-            _ = Motion.Tween(this, 900, Motion.InOutSine, p => SplashVeil.Opacity = 1 - p, delay: 120);
+            _ = Motion.Tween(this, 900, Motion.InOutSine, p => SplashVeil.Opacity = 1 - p, delayMs: 120);
             // Once unblurred, the effect is removed outright rather than left at radius 0. The
             // continuation runs on the UI thread because it touches a control.
             _ = Motion.Tween(this, 1100, Motion.InOutSine, p => blur.Radius = 40 * (1 - p))
@@ -174,7 +174,7 @@ namespace Crosscurrent.Launcher
             await Motion.Tween(this, 1000, Motion.OutQuint, p =>
             {
                 LogoAt(Motion.Lerp(1, scale, p), (to.X - from.X) * p, (to.Y - from.Y) * p);
-            }, delay: 140);
+            }, delayMs: 140);
             // The real header logo only appears once the flying splash logo sits exactly on top of
             // it, so the swap can't be seen.
             LogoPanel.Opacity = 1;

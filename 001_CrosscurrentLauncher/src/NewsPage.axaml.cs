@@ -73,5 +73,3 @@ public partial class NewsPage : UserControl
         });
     }
 }
-
-public record NewsItem(string Title, string Date, string Tag, string Body);

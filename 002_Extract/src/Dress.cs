@@ -11,7 +11,7 @@ internal static class Dress {
         public Vector3 Default(int slot) => Rgb(Colors[slot][Math.Min(DefaultIndex[slot], Colors[slot].Count - 1)]);
     }
     static Vector3 Rgb(byte[] c) => new(c[0] / 255f, c[1] / 255f, c[2] / 255f);
-    public static Table Read(Ctr.Ctr ctr, bool male) {
+    public static Table Read(Ctr ctr, bool male) {
         var s = Gf.Pak(new Garc(ctr, male ? "a/1/7/5" : "a/1/8/7")[0, 0]);
         if (s.Count != 7) throw new InvalidDataException($"dress table: {s.Count} sections, expected 7");
         var t = new Table();
@@ -44,7 +44,7 @@ internal static class Dress {
         brow = Hex(t, 4), lip = Hex(t, 5), accents = t.Colors[6].Select((c, i) => new { color = Hex(c), id = t.AccentIds[i] }).ToArray() };
     static string Hex(byte[] c) => $"#{c[0]:x2}{c[1]:x2}{c[2]:x2}";
     static string[] Hex(Table t, int s) => t.Colors[s].Select(Hex).ToArray();
-    public static void Write(Ctr.Ctr ctr, string path) => File.WriteAllText(path, System.Text.Json.JsonSerializer.Serialize(new {
+    public static void Write(Ctr ctr, string path) => File.WriteAllText(path, System.Text.Json.JsonSerializer.Serialize(new {
         version = 1, source = "a/1/7/5 (male), a/1/8/7 (female)", slots = Slots, @default = DefaultIndex,
         male = Side(Read(ctr, true)), female = Side(Read(ctr, false)) }, new System.Text.Json.JsonSerializerOptions { WriteIndented = true }));
 }

@@ -8,12 +8,13 @@ static class Png
         return c;
     }).ToArray();
 
-    public static void Write(string path, int w, int h, byte[] rgba)     // straight 8-bit RGBA
+    public static void Write(string path, int w, int h, byte[] rgba, bool bottomUp = true)     // straight 8-bit RGBA
     {
         var raw = new MemoryStream();
         using (var z = new System.IO.Compression.ZLibStream(raw, System.IO.Compression.CompressionLevel.Optimal, leaveOpen: true))
-            for (int y = h - 1; y >= 0; y--)                         // bottom row first (PICA textures are upside-down)
+            for (int r = 0; r < h; r++)                              // bottom row first by default (PICA textures are upside-down)
             {
+                int y = bottomUp ? h - 1 - r : r;
                 // Filter type 0 (None) comes before every scanline.
                 z.WriteByte(0);
                 z.Write(rgba, y * w * 4, w * 4);

@@ -245,7 +245,7 @@ static class Program
                         foreach (var sub in Gf.Pak(garc[row + slot, 0]))
                         {
                             if (Magic(sub) == MotionMagic)
-                                mw.AddMotion("m" + slot, new GFMotion(Reader(sub), ush), gfm.Skeleton, requireAligned: false);
+                                mw.AddMotion("m" + slot, new GFMotion(Reader(sub), ush), gfm.Skeleton, retarget: false);
                             ush++;
                         }
                     }
@@ -286,11 +286,11 @@ static class Program
                 // the part textures.
                 mw.BakeMasks((part, mask) => Dress.Baked(dress, mask));
                 foreach (var mot in new GFMotionPack(Reader(sets[1])))
-                    mw.AddMotion("battle", mot, pack.Models[0].Skeleton, requireAligned: false);
+                    mw.AddMotion("battle", mot, pack.Models[0].Skeleton, retarget: false);
                 var bmsets = Gf.Pak(chara[s, 0]);
                 var bmpack = new GFModelPack(Reader(bmsets[0]));
                 foreach (var mot in new GFMotionPack(Reader(bmsets[1])))
-                    mw.AddMotion("chara", mot, bmpack.Models[0].Skeleton, requireAligned: true);
+                    mw.AddMotion("chara", mot, bmpack.Models[0].Skeleton, retarget: true);
                 mw.Finish(new { model = "a/1/7/4", entry = s, motions = "a/2/0/0" });
                 Add(name, "player", "chara/" + name);
                 Log($"{name}: {mw.Summary}");
@@ -363,7 +363,7 @@ static class Program
                 mw.AddModel("body", h3d.Models[0], pack.Models[0].Materials.ToDictionary(m => m.MaterialName, m => m.FragShaderName));
                 mw.AddTextures("body", pack.Textures.Select(t => t.ToH3DTexture()));
                 foreach (var mot in mots)
-                    mw.AddMotion("chara", mot, pack.Models[0].Skeleton, requireAligned: false);
+                    mw.AddMotion("chara", mot, pack.Models[0].Skeleton, retarget: false);
                 object flags = field && SwimTargets.Contains(mn) ? mw.AddSwim() : null;
                 mw.Finish(new { garc = garc.ToString(), entry = e, flags });
                 Add(mn, mn.StartsWith("pm") ? "field-pokemon" : mn.StartsWith("tr") ? "character" : "object",

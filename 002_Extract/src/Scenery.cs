@@ -10,8 +10,8 @@ using SPICA.PICA.Converters;
 // Map (a/0/8/2) terrain: the GFMODEL 'm' of the requested entry plus every GFTEX 'texture'
 // found in the entry and, for area loads, the surrounding cells of its 11-entry group.
 internal static class Scenery {
-    public static (List<GFModel> models, Dictionary<string, H3DTexture> textures) LoadOnly(Ctr.Garc g, int entry) => Load(g, entry, false);
-    public static (List<GFModel> models, Dictionary<string, H3DTexture> textures) Load(Ctr.Garc g, int entry, bool area = true) {
+    public static (List<GFModel> models, Dictionary<string, H3DTexture> textures) LoadOnly(Garc g, int entry) => Load(g, entry, false);
+    public static (List<GFModel> models, Dictionary<string, H3DTexture> textures) Load(Garc g, int entry, bool area = true) {
         var models = new List<GFModel>();
         var textures = new Dictionary<string, H3DTexture>();
         // Entries are grouped in runs of 11 starting at entry 1, so entry 15 gives cell 12 and
@@ -66,7 +66,7 @@ internal static class Scenery {
     }
     // Exports the playfield sheet of the anchor material's mesh and the companion meshes' faces
     // around it as static parts, positioned relative to the sheet's centre and floor height.
-    public static void Export(Ctr.Garc maps, int entry, string anchor, string[] companions, string dir, string name) {
+    public static void Export(Garc maps, int entry, string anchor, string[] companions, string dir, string name) {
         var (models, textures) = Load(maps, entry);
         foreach (var model in models) {
             var gfp = new GFModelPack(); gfp.Models.Add(model);

@@ -22,3 +22,14 @@ public sealed class ExtractException(int code, string errorCode, string message)
     /// </summary>
     public string ErrorCode { get; } = errorCode;
 }
+
+/// <summary>One progress report: an event name ("kind", "file", "skip", "error", ...), the item it is about,
+/// the overall percentage, a message, an error category, a file count and the kind it belongs to.</summary>
+public sealed record ExtractEvent(string Event, string? Item = null, double Pct = 0, string? Message = null, string? Code = null, int Items = 0, string? Kind = null);
+
+/// <summary>An engine for one generation: the kinds it can write, and a run of one kind (Only) or all.</summary>
+public interface IExtractor
+{
+    string[] Kinds { get; }
+    Task Run(ExtractRequest req, IProgress<ExtractEvent> progress, CancellationToken ct);
+}

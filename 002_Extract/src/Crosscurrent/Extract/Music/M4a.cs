@@ -65,7 +65,7 @@ public static class M4a
             if(j>best){ best=j; boff=i*4; }
         }
         // Fewer than 100 consecutive entries is treated as "no table".
-        if(best<100) throw new ExtractException(ErrorCodes.UnrecognizedRom,"no_song_table",
+        if(best<100) throw new ExtractException(3,"no_song_table",
             "This does not look like a Gen 3 (Emerald/FireRed) ROM: no song table found.");
         return (boff,best);
     }
@@ -93,7 +93,7 @@ public static class M4a
     /// shorts are both 2. The id is stored one above the Song.Index, and the length must be
     /// 16..1000. Returns an empty list when the best run is under 8 entries.
     /// </summary>
-    public static List<(int Index, int Off, int N)> FanfareTable(byte[] d, List<Song> songs)
+    public static List<(int Index, int song, int N)> FanfareTable(byte[] d, List<Song> songs)
     {
         var head=songs.Where(e=>e.Hdr>=0 && e.Ms==2 && e.Me==2 && d[e.Hdr]>1 && Rp(d,e.Hdr+8) is int k && d[k]!=0xB1)
             .Select(e=>e.Index).ToHashSet();
@@ -445,7 +445,7 @@ public static class M4a
         for(int j=0,n=Math.Min(dl,frames-i);j<n;j++){ float e=(x[(i-dl+j)*2]+x[(i-dl+j)*2+1])/2; x[(i+j)*2]+=k*e; x[(i+j)*2+1]+=k*e; }
     }
 
-    public static (float[] Pcm,int Nsm,int Ls,int Le)? RenderSong(byte[] d,int hdr,WaveCache wc,
+    public static (float[] L,int Len,int LoopS,int LoopE)? RenderSong(byte[] d,int hdr,WaveCache wc,
         int maxsec=600,CancellationToken ct=default)
     {
         var seq=Sequence(d,hdr,maxsec,ct);

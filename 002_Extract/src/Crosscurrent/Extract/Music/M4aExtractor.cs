@@ -11,7 +11,7 @@ public sealed class M4aExtractor : IExtractor {
         // The game code is read from offset 0xAC only when the image is longer than 0xB0 bytes,
         // and a short file falls through to the wrong-ROM error.
         var version = d.Length > 0xB0 ? System.Text.Encoding.ASCII.GetString(d, 0xAC, 4) : "";
-        var cfg = version switch { "BPEE" => "emerald", "BPRE" => "firered", _ => throw new ExtractException(ExitCode.WrongRom, "wrong_rom", "Not an Emerald or FireRed (USA) dump.") };
+        var cfg = version switch { "BPEE" => "emerald", "BPRE" => "firered", _ => throw new ExtractException(3, "wrong_rom", "Not an Emerald or FireRed (USA) dump.") };
         var songs = M4a.SongList(d);
         // fanfare table keyed by song index
         var ff = M4a.FanfareTable(d, songs).ToDictionary(f => f.song - 1, f => f);

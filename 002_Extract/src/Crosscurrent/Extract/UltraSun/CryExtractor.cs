@@ -22,7 +22,7 @@ public sealed class CryExtractor : IExtractor
         if (g.Count < 5333) throw new ExtractException(6, "unexpected_data", "This dump does not look like Ultra Sun (cry archive too small).");
         var code = new CodeBin.CryTable(ExeFsCode.Read(req.RomPath));
 
-        progress?.Report(new(Phase: "start", Label: "cries"));
+        progress?.Report(new(Event: "start", Kind: "cries"));
         string sub = Path.Combine(Cache.Partial(req.OutDir), "cries");
         Directory.CreateDirectory(sub);
 
@@ -38,7 +38,7 @@ public sealed class CryExtractor : IExtractor
             ct.ThrowIfCancellationRequested();
             // The percentage divides by 807 while the loop runs to species 0x327, which is 807, so
             // the last species reports 100.
-            progress?.Report(new(Phase: "progress", Item: $"{species:000}", Percent: Math.Round(100.0 * species / 807, 1)));
+            progress?.Report(new(Event: "progress", Item: $"{species:000}", Pct: Math.Round(100.0 * species / 807, 1)));
             for (int form = 0; code.Find(species, form) is { } row; form++)
             {
                 var sq = code.Row(row)[1..];
@@ -120,6 +120,6 @@ public sealed class CryExtractor : IExtractor
         // there.
         int count = Directory.GetFiles(sub).Length;
         Cache.Commit(req.OutDir, req, "cries", count, bytes);
-        progress?.Report(new(Phase: "done", Percent: 100, Count: count));
+        progress?.Report(new(Event: "done", Pct: 100, Items: count));
     }, ct);
 }

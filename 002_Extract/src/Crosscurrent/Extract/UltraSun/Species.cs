@@ -40,7 +40,7 @@ public static class Species
             input[$"a/0/1/{k}"] = Sha(Enumerable.Range(0, gg.Count).Select(i => gg.Raw(i, 0)));
         input["exefs.code"] = Sha([code]);
 
-        progress.Report(new ExtractEvent("progress", Stage: "personal", Percent: 20));
+        progress.Report(new ExtractEvent("progress", Item: "personal", Pct: 20));
         // The baby table is read at indices 0 to 807, so it needs more than NSpecies files.
         if (g[7].Count < NEntry || g[8].Count <= NSpecies) throw Bad("personal table too short");
         var perRecords = Enumerable.Range(0, NEntry).Select(i => g[7].Raw(i, 0)).ToArray();
@@ -130,7 +130,7 @@ public static class Species
             // it needs at least 404 bytes.
             return Enumerable.Range(0, 101).Select(k => BinaryPrimitives.ReadUInt32LittleEndian(r.AsSpan(4 * k))).ToList();
         }).ToList();
-        progress.Report(new ExtractEvent("progress", Stage: "moves", Percent: 50));
+        progress.Report(new ExtractEvent("progress", Item: "moves", Pct: 50));
 
         var mg = new Garc(rom, "a/0/1/1");
         var mp = mg[0, 0];
@@ -207,7 +207,7 @@ public static class Species
         Write("megas.json", D(("source", "a/0/1/5"),
             ("entries", megas)));
         Cache.Commit(req.OutDir, req, "species", files, bytes);
-        progress.Report(new ExtractEvent("done", Percent: 100, Files: files));
+        progress.Report(new ExtractEvent("done", Pct: 100, Items: files));
     }, ct);
 
     private static SortedDictionary<string, object> Personal(byte[] d)

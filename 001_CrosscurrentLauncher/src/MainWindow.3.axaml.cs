@@ -1,8 +1,0 @@
-using Avalonia.Controls;
-
-namespace Crosscurrent.Launcher
-{
-    public partial class MainWindow : Window
-    {
-    }
-}
