@@ -28,7 +28,7 @@ internal sealed class Ctr : IDisposable
         Product = Str(ncch + 0x150, 16).TrimEnd('\0');              // e.g. "CTR-P-AZUE"
         TitleId = view.ReadUInt64(ncch + 0x118);
 
-        long romfs = ncch + (long)view.ReadUInt32(ncch + 0x1A0) * 512;
+        long romfs = ncch + (long)view.ReadUInt32(ncch + 0x1B0) * 512;
         if (Str(romfs, 4) != "IVFC") throw new InvalidDataException("no RomFS");
         long s = view.ReadUInt32(romfs + 0x08);                     // master hash size
         long block = 1L << (int)view.ReadUInt32(romfs + 0x4C);      // level 3 block size, as a power of two

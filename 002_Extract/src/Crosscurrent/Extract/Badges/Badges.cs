@@ -54,6 +54,12 @@ public static class Badges {
             "IPKE" => HgssBadges.Johto(req.RomPath),
             _ => Black(req.RomPath),
         };
+        Write(req, game.Id, game.Region, game.Names, images, ct);
+        progress.Report(new ExtractEvent("done", null, 100, null, null, 8));
+    }, ct);
+
+    /// <summary>Writes the eight icons squared as 1..8.png with index.json into the staging folder, then commits the kind.</summary>
+    internal static void Write(ExtractRequest req, string id, string region, string[] names, (int, int, byte[])[] images, CancellationToken ct) {
         var dir = Path.Combine(Cache.Partial(req.OutDir), Kind);
         Directory.CreateDirectory(dir);
         long bytes = 0; var entries = new List<object>();
@@ -64,19 +70,18 @@ public static class Badges {
             var file = $"{b + 1}.png";
             UltraSun.PngOut.Write(Path.Combine(dir, file), w, h, rgba);
             bytes += new FileInfo(Path.Combine(dir, file)).Length;
-            entries.Add(new { id = b + 1, name = game.Names[b], file });
+            entries.Add(new { id = b + 1, name = names[b], file });
         }
-        var index = new { game = game.Id, region = game.Region,
+        var index = new { game = id, region,
             badges = entries };
         File.WriteAllText(Path.Combine(dir, "index.json"),
             JsonSerializer.Serialize(index, new JsonSerializerOptions { WriteIndented = true }));
         // Committed only after all eight PNGs and the index are written, so a cancelled run leaves
         // no committed result.
         Cache.Commit(req.OutDir, req, Kind, 8, bytes);
-        progress.Report(new ExtractEvent("done", null, 100, null, null, 8));
-    }, ct);
+    }
 
-    private static ExtractException Bad(string m) => new(6, "unexpected_data", m);
+    internal static ExtractException Bad(string m) => new(6, "unexpected_data", m);
 
     /// <summary>
     /// Expands 15-bit BGR to 8 bits per channel, e.g. 31 gives 255 and 16 gives 131.
@@ -115,7 +120,7 @@ public static class Badges {
 
     // ---- icon helpers --------------------------------------------------------
     // Paints every non-zero colour index opaque; index 0 stays transparent.
-    private static (int, int, byte[]) Icon(int w, int h, Func<int, int, int> idx, Func<int, (int, int, int)> pal,
+    internal static (int, int, byte[]) Icon(int w, int h, Func<int, int, int> idx, Func<int, (int, int, int)> pal,
         Func<int, int, int, (int, int, int)>? posPal = null) {
         var rgba = new byte[w * h * 4];
         for (var y = 0; y < h; y++)
@@ -131,7 +136,7 @@ public static class Badges {
     }
 
     // Crops to the opaque pixels and centres them on a transparent square.
-    private static (int, int, byte[]) Square((int W, int H, byte[] Rgba) img) {
+    internal static (int, int, byte[]) Square((int W, int H, byte[] Rgba) img) {
         int x0 = img.W, y0 = img.H, x1 = -1, y1 = -1;
         for (var y = 0; y < img.H; y++)
             for (var x = 0; x < img.W; x++)
@@ -196,7 +201,7 @@ public static class Badges {
     }
 
     // ---- Nintendo-DS formats -------------------------------------------------
-    private static byte[][] Narc(byte[] d) {
+    internal static byte[][] Narc(byte[] d) {
         if (d.Length < 48 || d[0] != 'N' || d[1] != 'A' || d[2] != 'R' || d[3] != 'C') throw Bad("not a NARC");
         // The first chunk starts at 16 after the header and the FIMG chunk follows the table;
         // offsets in the table count from the FIMG data start, 8 bytes in.
@@ -208,15 +213,15 @@ public static class Badges {
             return d[(img + a)..(img + e)]; }).ToArray();
     }
 
-    private static (int, int, int)[] Nclr(byte[] s) =>
+    internal static (int, int, int)[] Nclr(byte[] s) =>
         Enumerable.Range(0, Math.Min(256, (s.Length - 40) / 2)).Select(i => Bgr(U16(s, 40 + 2 * i))).ToArray();
 
-    private static byte[] Ncgr(byte[] s, int size) {
+    internal static byte[] Ncgr(byte[] s, int size) {
         if (s.Length < 48 + size || s[16] != 'R' || s[17] != 'A') throw Bad("not an NCGR");
         return s[48..(48 + size)];
     }
 
-    private static int Nib(byte[] d, int tile, int x, int y, int tilesWide) {
+    internal static int Nib(byte[] d, int tile, int x, int y, int tilesWide) {
         // Tiles are 8x8 at 4bpp, 32 bytes each, two pixels per byte with the low nibble on the
         // left.
         int t = (y / 8) * tilesWide + x / 8, b = d[t * 32 + (y & 7) * 4 + ((x & 7) >> 1)];

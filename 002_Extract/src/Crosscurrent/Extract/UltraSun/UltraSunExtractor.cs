@@ -1,7 +1,33 @@
-namespace Crosscurrent.Extract.UltraSun;
+using Crosscurrent.Extract.Music;
 
-public sealed class UltraSunExtractor : IExtractor
-{
-    public string[] Kinds => throw new NotImplementedException();
-    public Task Run(ExtractRequest req, IProgress<ExtractEvent> progress, CancellationToken ct) => throw new NotImplementedException();
+namespace Crosscurrent.Extract.UltraSun;
+/// <summary>Pokemon Ultra Sun: text, species, icons, cries, sound effects, music and models.</summary>
+public sealed class UltraSunExtractor : IExtractor {
+    private static readonly UltraSunMusic MusicKind = new();
+    private static readonly CryExtractor CryKind = new();
+    private static readonly SeExtractor SfxKind = new();
+    /// <summary>
+    /// Dictionary order decides the order of a full run: text comes before models, which copies
+    /// text/heights.json from the finished cache, and models runs last.
+    /// </summary>
+    private static readonly Dictionary<string, Func<ExtractRequest, IProgress<ExtractEvent>, CancellationToken, Task>> Kinds_ =
+        new() {
+            ["text"] = UsumTextDump.Run,
+            ["species"] = Species.Run,
+            ["icons"] = Icons.Run,
+            ["cries"] = (r, p, c) => CryKind.Run(r, p, c),
+            ["sfx"] = (r, p, c) => SfxKind.Run(r, p, c),
+            ["music"] = (r, p, c) => MusicKind.Run(r, p, c),
+            ["models"] = UsumModels.Run,
+        };
+    public string[] Kinds => Kinds_.Keys.ToArray();
+    public async Task Run(ExtractRequest req, IProgress<ExtractEvent> progress, CancellationToken ct) {
+        // A known kind named in Only runs alone.
+        if (!string.IsNullOrEmpty(req.Only) && Kinds_.TryGetValue(req.Only, out var one)) { await one(req, progress, ct); return; }
+        // A model shard ("models:<dex>:<kinds>") goes to the model kind, which parses it.
+        if (req.Only?.StartsWith("models:") == true) { await UsumModels.Run(req, progress, ct); return; }
+        // An Only value that is not a listed kind still runs the music kind.
+        if (!string.IsNullOrEmpty(req.Only)) { await MusicKind.Run(req, progress, ct); return; }
+        foreach (var run in Kinds_.Values) await run(req, progress, ct);
+    }
 }
