@@ -10,37 +10,37 @@ public sealed class Config
     // after the manifest moved to the api-managed one. Drop the pin on load so deploys that
     // swap the manifest endpoint actually take effect.
     private const string RetiredManifest = "https://retired-manifest.example/manifest.json";
-    public string GameDir { get; set; }
-    public string ApiUrl { get; set; }
+    public string GameDir { get; set; } = "";
+    public string ApiUrl { get; set; } = "";
     // Optional override of the api root for the game's runtime calls.
-    public string GameApiUrl { get; set; }
-    public string ManifestUrl { get; set; }
+    public string GameApiUrl { get; set; } = "";
+    public string ManifestUrl { get; set; } = "";
     public bool CloseOnLaunch { get; set; }
-    public bool AutoUpdate { get; set; }
-    public string Channel { get; set; }
+    public bool AutoUpdate { get; set; } = true;
+    public string Channel { get; set; } = "stable";
     // "vulkan" / "d3d12": pass the matching -force-* flag. Anything else: pass neither.
-    public string Renderer { get; set; }
-    public string ExtraArgs { get; set; }
+    public string Renderer { get; set; } = "auto";
+    public string ExtraArgs { get; set; } = "";
     // Linux:  empty = use the patched-Proton the manifest ships and manages.
     //         set = a Proton build path (or a folder of them) to override it.
     // Windows: not used.
-    public string ProtonPath { get; set; }
+    public string ProtonPath { get; set; } = "";
     // Use umu-run to stage Steam/SLR runtime locally.
     public bool UseUmu { get; set; }
     // Set of launch toggles owned by the Game pane. Membership = on. Keys are stable strings.
-    public List<string> Flags { get; set; }
+    public List<string> Flags { get; set; } = [];
     // Game option overrides for in-game keys the launcher doesn't have a typed UI for.
     // Key = stable opt id, value = the .cfg token value.
-    public Dictionary<string, string> Opts { get; set; }
+    public Dictionary<string, string> Opts { get; set; } = [];
     // Raw env passthrough — same semantics as Steam's launch options.
-    public string ExtraEnv { get; set; }
+    public string ExtraEnv { get; set; } = "";
     // Linux only: extra args for gamescope when gamescope is the wrapper.
-    public string GamescopeArgs { get; set; }
+    public string GamescopeArgs { get; set; } = "";
     // Empty = %LOCALAPPDATA%\Crosscurrent\prefix.
-    public string PrefixDir { get; set; }
+    public string PrefixDir { get; set; } = "";
 
     [JsonIgnore]
-    public string PrefixPath => PrefixDir.Length > 0 ? PrefixDir : System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Crosscurrent", "prefix");
+    public string PrefixPath => PrefixDir.Length > 0 ? PrefixDir : System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "Crosscurrent", "prefix");
 
     [JsonIgnore] public string BaseUrl => !ManifestUrl.Contains('/') ? "" : ManifestUrl[..(ManifestUrl.LastIndexOf('/') + 1)];
     [JsonIgnore] private string Api => ApiUrl.Trim().TrimEnd('/');
@@ -57,7 +57,7 @@ public sealed class Config
 
     public static string Dir => AppPaths.Dir;
     private static string PathOf => System.IO.Path.Combine(Dir, "launcher.json");
-    public static string DefaultGameDir => System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Crosscurrent", "Game");
+    public static string DefaultGameDir => System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "Crosscurrent", "Game");
 
     public static Config Load()
     {
