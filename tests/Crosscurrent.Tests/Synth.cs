@@ -355,4 +355,15 @@ static class Synth
         U16(d, f + 0x14 + 8, w); U16(d, f + 0x14 + 10, h); d[f + 0x14 + 14] = 9;
         return d;
     }
+
+    /// <summary>A GF pack: two magic bytes, a count, count + 1 offsets, then the pieces.</summary>
+    public static byte[] Pak(params byte[][] pieces)
+    {
+        int head = 4 + 4 * (pieces.Length + 1), at = head;
+        var d = new byte[head + pieces.Sum(p => p.Length)];
+        Ascii(d, 0, "PK"); U16(d, 2, pieces.Length);
+        for (int i = 0; i < pieces.Length; i++) { U32(d, 4 + 4 * i, at); pieces[i].CopyTo(d, at); at += pieces[i].Length; }
+        U32(d, 4 + 4 * pieces.Length, at);
+        return d;
+    }
 }
