@@ -42,32 +42,27 @@ public class Gen3Tests
     }
 
     [Fact]
-    public async Task Emerald_music_through_the_M4A_engine_and_a_song_table_is_required()
+    public async Task Emerald_music_and_Hoenn_badges_through_the_lower_level_calls_and_a_song_table_is_required()
     {
         var dir = Synth.TempDir();
         var em = Synth.FireRed();
         System.Text.Encoding.ASCII.GetBytes("BPEE").CopyTo(em, 0xAC);
         var rom = Synth.Write(dir, "em.gba", em);
         await new M4aExtractor().Run(new ExtractRequest("gen3", rom, dir, null, false), new Events(), default);
-        using var index = JsonDocument.Parse(File.ReadAllText(Path.Combine(dir, "music", "index.json")));
-        Assert.Equal("emerald", index.RootElement.GetProperty("version").GetString());
-        Assert.Equal(2, index.RootElement.GetProperty("bgm").EnumerateObject().Count() + index.RootElement.GetProperty("me").EnumerateObject().Count());
+        using (var index = JsonDocument.Parse(File.ReadAllText(Path.Combine(dir, "music", "index.json"))))
+        {
+            Assert.Equal("emerald", index.RootElement.GetProperty("version").GetString());
+            Assert.Equal(2, index.RootElement.GetProperty("bgm").EnumerateObject().Count() + index.RootElement.GetProperty("me").EnumerateObject().Count());
+        }
+        await Badges.Run(new ExtractRequest("gen3", rom, dir, "badges", false), new Events(), default);
+        using (var badges = JsonDocument.Parse(File.ReadAllText(Path.Combine(dir, "badges", "index.json"))))
+        {
+            Assert.Equal("hoenn", badges.RootElement.GetProperty("region").GetString());
+            Assert.Equal("rain", badges.RootElement.GetProperty("badges")[7].GetProperty("name").GetString());
+        }
 
         var bare = Synth.Write(dir, "bare.gba", Synth.Gba("BPRE", 0x10000));
         var ex = await Assert.ThrowsAsync<ExtractException>(() => new M4aExtractor().Run(new ExtractRequest("gen3", bare, dir, null, false), new Events(), default));
         Assert.Equal((3, "no_song_table"), (ex.Code, ex.ErrorCode));
-    }
-
-    [Fact]
-    public async Task Emerald_badges_use_the_Hoenn_sheet()
-    {
-        var dir = Synth.TempDir();
-        var em = Synth.FireRed();
-        System.Text.Encoding.ASCII.GetBytes("BPEE").CopyTo(em, 0xAC);
-        var rom = Synth.Write(dir, "em.gba", em);
-        await Badges.Run(new ExtractRequest("gen3", rom, dir, "badges", false), new Events(), default);
-        using var index = JsonDocument.Parse(File.ReadAllText(Path.Combine(dir, "badges", "index.json")));
-        Assert.Equal("hoenn", index.RootElement.GetProperty("region").GetString());
-        Assert.Equal("rain", index.RootElement.GetProperty("badges")[7].GetProperty("name").GetString());
     }
 }
