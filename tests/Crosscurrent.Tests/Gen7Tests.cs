@@ -7,9 +7,10 @@ namespace Crosscurrent.Tests;
 
 public class Gen7Tests
 {
-    /// <summary>Ultra Sun: the text archive (names, categories, heights, weights), item and species icons, and a
-    /// zero-filled code of the version's size.</summary>
-    internal static string UltraSun(string dir, bool compressed = false)
+    /// <summary>Ultra Sun: the text archive (names, categories, heights, weights), the species tables, item and
+    /// species icons, the cry archive and sound archive, and a code of the version's size holding the TM list and
+    /// the cry table (every species on wave archive 0 or 1; Deoxys with four forms).</summary>
+    internal static string UltraSun(string dir)
     {
         var text = Enumerable.Range(0, 130).Select(i => GfText.EncodeFile(i switch
         {
@@ -19,41 +20,83 @@ public class Gen7Tests
             122 => ["", "15.2 lbs.", "28.7 lbs."],
             _ => [$"file {i}"],
         })).ToList();
+        byte[] Personal(int e) { var r = new byte[84]; r[0] = 45; r[6] = 11; r[32] = 1; if (e == 386) { r[28] = 900 & 0xFF; r[29] = 900 >> 8; r[32] = 4; } return r; }
+        byte[] Rep(int n, byte[] b) => [.. Enumerable.Range(0, n).SelectMany(_ => b)];
+        var code = new byte[4984784];
+        void W32(int o, uint v) => BinaryPrimitives.WriteUInt32LittleEndian(code.AsSpan(o), v);
+        BinaryPrimitives.WriteUInt16LittleEndian(code.AsSpan(4962702), 15);
+        const int cries = 0x3C0000;
+        W32(0x3be314 - 0x100000, cries + 0x100000);
+        for (int row = 1; row < 905; row++)
+            for (int w = 1; w < 5; w++) W32(cries + row * 0x14 + 4 * w, 1 | (uint)(0x1110 + row % 2) << 16);
+        W32(cries + 386 * 0x14, 900 | 4u << 16);
+        var wave = Synth.Cwav([.. Enumerable.Range(0, 64).Select(i => (short)(i * 300))]);
+        var cwar = Synth.Cwar(wave);
         var files = new Dictionary<string, byte[]>
         {
             ["a/0/3/2"] = Synth.Garc(text),
             ["a/0/6/1"] = Synth.Garc([.. Enumerable.Range(0, 300).Select(i => Synth.Bclim(8, 8, (byte)i, 10, 20))]),
             ["a/0/6/2"] = Synth.Garc([.. Enumerable.Range(0, 210).Select(i => Synth.Bclim(8, 16, 200, (byte)i, 20))]),
+            ["a/0/1/1"] = Synth.Garc([Synth.Pak([.. Enumerable.Range(0, 729).Select(i => new byte[40])])]),
+            ["a/0/1/2"] = Synth.Garc([.. Enumerable.Range(0, 977).Select(i => new byte[] { 0, 0, 1, 0, 33, 0 })]),
+            ["a/0/1/3"] = Synth.Garc([.. Enumerable.Range(0, 976).Select(i => new byte[] { 33, 0, 1, 0, 0xFF, 0xFF, 0, 0 })]),
+            ["a/0/1/4"] = Synth.Garc([.. Enumerable.Range(0, 976).Select(i => new byte[64])]),
+            ["a/0/1/5"] = Synth.Garc([new byte[16]]),
+            ["a/0/1/6"] = Synth.Garc([Rep(101, [1, 0, 0, 0])]),
+            ["a/0/1/7"] = Synth.Garc([.. Enumerable.Range(0, 976).Select(Personal)]),
+            ["a/0/1/8"] = Synth.Garc([.. Enumerable.Range(0, 808).Select(i => BitConverter.GetBytes((ushort)i))]),
+            ["a/0/1/9"] = Synth.Garc([.. Enumerable.Range(0, 960).Select(i => new byte[36])]),
+            ["a/0/9/2"] = Synth.Garc([.. Enumerable.Range(0, 729).Select(i => new byte[] { (byte)(i == 1 ? 1 : 0) })]),
+            ["a/0/7/3"] = Synth.Garc([.. Enumerable.Range(0, 5333).Select(i => i is 0x1110 or 0x1111 ? cwar : new byte[4])]),
+            ["data/sound/niji_sound.bcsar"] = Synth.Csar(["PV001", .. Enumerable.Range(0, 520).Select(i => $"SE_{i:0000}")], cwar),
         };
-        return Synth.Write(dir, "us.3ds", Synth.Ctr("CTR-P-A2AA", files, new byte[4984784]));
+        return Synth.Write(dir, "us.3ds", Synth.Ctr("CTR-P-A2AA", files, code));
     }
 
     [Fact]
-    public async Task UltraSun_text_and_icons_run_one_kind_at_a_time_through_the_engine()
+    public async Task UltraSun_kinds_run_one_at_a_time_through_the_engine_and_a_full_run_stops_at_music()
     {
         Assert.Equal(["text", "species", "icons", "cries", "sfx", "music", "models"], Extractors.KindsOf("gen7"));
         var dir = Synth.TempDir();
         var rom = UltraSun(dir);
         var outDir = Path.Combine(dir, "out");
-        Assert.Equal(0, await Extractors.Run(new ExtractRequest("gen7", rom, outDir, "text", false), new Events(), default));
-        using (var species = JsonDocument.Parse(File.ReadAllText(Path.Combine(outDir, "text", "species.json"))))
-            Assert.Equal("Ivysaur", species.RootElement.GetProperty("tables").GetProperty("names")[2].GetString());
-        using (var heights = JsonDocument.Parse(File.ReadAllText(Path.Combine(outDir, "text", "heights.json"))))
-            Assert.Equal(0.711, heights.RootElement.GetProperty("h")[1].GetDouble());
-        Assert.True(File.Exists(Cache.Marker(outDir, "text")));
+        JsonElement Json(string rel) { using var doc = JsonDocument.Parse(File.ReadAllText(Path.Combine(outDir, rel))); return doc.RootElement.Clone(); }
+        foreach (var kind in new[] { "text", "species", "icons", "cries", "sfx" })
+        {
+            Assert.Equal(0, await Extractors.Run(new ExtractRequest("gen7", rom, outDir, kind, false), new Events(), default));
+            Assert.True(File.Exists(Cache.Marker(outDir, kind)), kind);
+        }
+        Assert.Equal("Ivysaur", Json("text/species.json").GetProperty("tables").GetProperty("names")[2].GetString());
+        Assert.Equal(0.711, Json("text/heights.json").GetProperty("h")[1].GetDouble());
 
-        Assert.Equal(0, await Extractors.Run(new ExtractRequest("gen7", rom, outDir, "icons", false), new Events(), default));
+        var personal = Json("species/personal.json").GetProperty("entries");
+        Assert.Equal(807 + 3, personal.GetArrayLength());
+        Assert.Equal((386, 3), (personal[388].GetProperty("dex").GetInt32(), personal[388].GetProperty("form").GetInt32()));
+        Assert.Equal(15, Json("species/tm.json").GetProperty("tm")[0].GetInt32());
+        Assert.Equal(1, Json("species/moveanim.json").GetProperty("rows").GetArrayLength());
+
         Assert.True(File.Exists(Path.Combine(outDir, "icons", "items", "299.png")));
-        Assert.True(File.Exists(Path.Combine(outDir, "icons", "species", "0.png")));
-        using (var index = JsonDocument.Parse(File.ReadAllText(Path.Combine(outDir, "icons", "index.json"))))
-            Assert.Equal("species/0.png", index.RootElement.GetProperty("species").GetProperty("1:0").GetString());
-        Assert.True(File.Exists(Cache.Marker(outDir, "icons")));
+        Assert.Equal("species/0.png", Json("icons/index.json").GetProperty("species").GetProperty("1:0").GetString());
+
+        var table = Json("cries/cries.json").GetProperty("table");
+        Assert.Equal(807 + 3, table.EnumerateObject().Count());
+        Assert.Equal((1, 902), (table.GetProperty("1_0").GetProperty("cwar").GetInt32(), table.GetProperty("386_3").GetProperty("row").GetInt32()));
+        Assert.True(File.Exists(Path.Combine(outDir, "cries", "386_3.wav")));
+        Assert.Equal(2, Json("cries/cries.json").GetProperty("anchors").GetArrayLength());
+
+        Assert.Equal(520, Json("sfx/index.json").GetProperty("se").EnumerateObject().Count());
+        Assert.True(File.Exists(Path.Combine(outDir, "sfx", "se", "SE_0519.wav")));
+
+        // The whole run: the five kinds above are current, music needs the pinned vgmstream, which is not here.
+        var ev = new Events();
+        Assert.Equal(6, await Extractors.Run(new ExtractRequest("gen7", rom, outDir, null, false), ev, default));
+        Assert.Equal(("music", "tool_missing"), (ev.All.First(e => e.Event == "kind").Kind, ev.All.Single(e => e.Event == "error").Code));
 
         // The game code is checked for the expected version before any icon is written.
         var small = Synth.Write(dir, "small.3ds", Synth.Ctr("CTR-P-A2AA", new Dictionary<string, byte[]>(), new byte[1000]));
-        var ev = new Events();
-        Assert.Equal(6, await Extractors.Run(new ExtractRequest("gen7", small, outDir, "icons", false), ev, default));
-        Assert.Equal("unexpected_data", ev.All.Single(e => e.Event == "error").Code);
+        var bad = new Events();
+        Assert.Equal(6, await Extractors.Run(new ExtractRequest("gen7", small, outDir, "icons", false), bad, default));
+        Assert.Equal("unexpected_data", bad.All.Single(e => e.Event == "error").Code);
     }
 
     /// <summary>BLZ of prefix + n copies of one byte (n = 3 + 18k): three literals, then k back-references.</summary>

@@ -366,4 +366,95 @@ static class Synth
         U32(d, 4 + 4 * pieces.Length, at);
         return d;
     }
+
+    // ---- 3DS sound -----------------------------------------------------------------------------
+
+    /// <summary>A mono PCM16 CWAV of the given samples.</summary>
+    public static byte[] Cwav(short[] samples, int rate = 32000)
+    {
+        var d = new byte[0x88 + 2 * samples.Length];
+        Ascii(d, 0, "CWAV"); U32(d, 0x18, 0x40); U32(d, 0x24, 0x80);
+        Ascii(d, 0x40, "INFO"); d[0x48] = 1; U32(d, 0x4C, rate); U32(d, 0x54, samples.Length); U32(d, 0x5C, 1);
+        U32(d, 0x64, 0x10);                                      // channel 0 info at INFO + 28 + 0x10; its samples at DATA + 8 + 0
+        Ascii(d, 0x80, "DATA");
+        for (int i = 0; i < samples.Length; i++) BinaryPrimitives.WriteInt16LittleEndian(d.AsSpan(0x88 + 2 * i), samples[i]);
+        return d;
+    }
+
+    /// <summary>A CWAR holding the given CWAVs.</summary>
+    public static byte[] Cwar(params byte[][] waves)
+    {
+        int info = 0x40, data = info + 12 + 12 * waves.Length;
+        var d = new byte[data + 8 + waves.Sum(w => w.Length)];
+        Ascii(d, 0, "CWAR"); U32(d, 24, info); U32(d, 36, data);
+        Ascii(d, info, "INFO"); U32(d, info + 8, waves.Length);
+        Ascii(d, data, "DATA");
+        for (int i = 0, at = 0; i < waves.Length; at += waves[i].Length, i++)
+        {
+            U32(d, info + 12 + 12 * i + 4, at); U32(d, info + 12 + 12 * i + 8, waves[i].Length);
+            waves[i].CopyTo(d, data + 8 + at);
+        }
+        return d;
+    }
+
+    /// <summary>A CSAR: one sequence file whose labels name the given sounds (each played through bank 0),
+    /// bank 0 holding wave 0 of wave archive 0, and that archive.</summary>
+    public static byte[] Csar(IReadOnlyList<string> sounds, byte[] cwar)
+    {
+        // The sequence file: LABL (name k at index k), then a small DATA.
+        var labl = new MemoryStream();
+        var entries = new MemoryStream();
+        int refs = 4 + 8 * sounds.Count;
+        var body = new byte[refs];
+        U32(body, 0, sounds.Count);
+        for (int k = 0; k < sounds.Count; k++)
+        {
+            U32(body, 4 + 8 * k + 4, refs + entries.Length);
+            var e = new byte[12 + ((sounds[k].Length + 4) & ~3)];
+            U32(e, 4, k); U32(e, 8, sounds[k].Length); Ascii(e, 12, sounds[k]);
+            entries.Write(e);
+        }
+        var seq = new MemoryStream();
+        seq.Write(Encoding.ASCII.GetBytes("CSEQ")); seq.Write(new byte[28]);
+        seq.Write(Encoding.ASCII.GetBytes("LABL")); seq.Write(BitConverter.GetBytes(8 + refs + (int)entries.Length)); seq.Write(body); entries.WriteTo(seq);
+        seq.Write(Encoding.ASCII.GetBytes("DATA")); seq.Write(BitConverter.GetBytes(8 + sounds.Count + 2)); seq.Write(new byte[sounds.Count + 2]);
+        var bank = new byte[0x40];
+        Ascii(bank, 0, "CBNK"); Ascii(bank, 0x20, "INFO"); U32(bank, 0x2C, 8); U32(bank, 0x30, 1);
+        byte[][] files = [seq.ToArray(), bank, cwar];
+
+        // INFO body: eight typed tables (sounds 0x2100, banks 0x2101, wave archives 0x2103, files 0x2106, four empty).
+        var info = new Blob();
+        info.Add(new byte[64]);
+        int Table(IReadOnlyList<byte[]> rows)
+        {
+            var t = new byte[4 + 8 * rows.Count];
+            U32(t, 0, rows.Count);
+            int at = info.Add(t), o = t.Length;
+            var st = info.S;
+            for (int i = 0; i < rows.Count; i++) { int r = info.Add(rows[i]); BinaryPrimitives.WriteUInt32LittleEndian(st.GetBuffer().AsSpan(at + 8 + 8 * i), (uint)(r - at)); }
+            return at;
+        }
+        byte[] Sound(int bankIndex) { var e = new byte[0x30]; U16(e, 12, 0x2203); U32(e, 16, 0x20); U32(e, 0x24, 8); U32(e, 0x28, 1); U32(e, 0x2C, bankIndex); return e; }
+        var fileRows = new List<byte[]>(); int fo = 0;
+        foreach (var f in files) { var e = new byte[24]; U16(e, 0, 0x220c); U32(e, 16, fo); U32(e, 20, f.Length); fileRows.Add(e); fo += (f.Length + 3) & ~3; }
+        int tSounds = Table([.. sounds.Select(_ => Sound(0))]);
+        int tBanks = Table([BitConverter.GetBytes(1)]);
+        int tWars = Table([BitConverter.GetBytes(2)]);
+        int tFiles = Table(fileRows);
+        int tEmpty = Table([]);
+        var infoBody = info.Bytes;
+        int[] types = [0x2100, 0x2101, 0x2103, 0x2106, 0x2104, 0x2105, 0x2107, 0x2108];
+        int[] offs = [tSounds, tBanks, tWars, tFiles, tEmpty, tEmpty, tEmpty, tEmpty];
+        for (int i = 0; i < 8; i++) { U16(infoBody, 8 * i, types[i]); U32(infoBody, 8 * i + 4, offs[i]); }
+
+        var o = new Blob();
+        o.Add(new byte[0x40]);
+        int infoAt = o.Add(Encoding.ASCII.GetBytes("INFO\0\0\0\0")); o.Add(infoBody);
+        int fileAt = o.Add(Encoding.ASCII.GetBytes("FILE\0\0\0\0"));
+        foreach (var f in files) o.Add(f);
+        var d = o.Bytes;
+        Ascii(d, 0, "CSAR");
+        U16(d, 20, 0x2000); U16(d, 32, 0x2001); U32(d, 36, infoAt); U16(d, 44, 0x2002); U32(d, 48, fileAt);
+        return d;
+    }
 }
