@@ -8,7 +8,7 @@ namespace Crosscurrent.Tests;
 public class Gen7Tests
 {
     /// <summary>Ultra Sun: the text archive (names, categories, heights, weights), the species tables, item and
-    /// species icons, the cry archive and sound archive, and a code of the version's size holding the TM list and
+    /// species icons, the cry archive and sound archive, the model archives, and a code of the version's size holding the TM list and
     /// the cry table (every species on wave archive 0 or 1; Deoxys with four forms).</summary>
     internal static string UltraSun(string dir)
     {
@@ -32,6 +32,11 @@ public class Gen7Tests
         W32(cries + 386 * 0x14, 900 | 4u << 16);
         var wave = Synth.Cwav([.. Enumerable.Range(0, 64).Select(i => (short)(i * 300))]);
         var cwar = Synth.Cwar(wave);
+        byte[] Section(int n, int stride) { var b = new byte[4 + n * stride]; BitConverter.GetBytes(n).CopyTo(b, 0); for (int i = 4; i < b.Length; i++) b[i] = (byte)(i * 7); return b; }
+        byte[] Dress() => Synth.Pak([.. Enumerable.Range(0, 7).Select(s => Section(3, s == 6 ? 8 : 4))]);
+        byte[] Model() => Synth.Pak([0x17, 0x21, 0x12, 0x15, .. new byte[28]], [0, 0, 6, 0, .. new byte[12]]);
+        var table = new byte[807 * 4]; table[2] = 1;
+        var map = Synth.Pak([0x17, 0x21, 0x12, 0x15, .. new byte[28]], [0x13, 0x12, 0x04, 0x15, 0, 0, 0, 0, .. "texture"u8.ToArray(), .. new byte[9]]);
         var files = new Dictionary<string, byte[]>
         {
             ["a/0/3/2"] = Synth.Garc(text),
@@ -48,6 +53,11 @@ public class Gen7Tests
             ["a/0/1/9"] = Synth.Garc([.. Enumerable.Range(0, 960).Select(i => new byte[36])]),
             ["a/0/9/2"] = Synth.Garc([.. Enumerable.Range(0, 729).Select(i => new byte[] { (byte)(i == 1 ? 1 : 0) })]),
             ["a/0/7/3"] = Synth.Garc([.. Enumerable.Range(0, 5333).Select(i => i is 0x1110 or 0x1111 ? cwar : new byte[4])]),
+            // Models: dress tables, trainer and field packs, the Pokemon table (species 1, one form) and its nine entries, one map.
+            ["a/1/7/5"] = Synth.Garc([Dress()]), ["a/1/8/7"] = Synth.Garc([Dress()]),
+            ["a/1/7/4"] = Synth.Garc([Model(), Model(), Model()]), ["a/2/0/0"] = Synth.Garc([Model(), Model(), Model()]),
+            ["a/0/9/4"] = Synth.Garc([table, .. Enumerable.Range(0, 9).Select(_ => Model())]),
+            ["a/0/8/2"] = Synth.Garc([map]),
             ["data/sound/niji_sound.bcsar"] = Synth.Csar(["PV001", .. Enumerable.Range(0, 520).Select(i => $"SE_{i:0000}")], cwar),
         };
         return Synth.Write(dir, "us.3ds", Synth.Ctr("CTR-P-A2AA", files, code));

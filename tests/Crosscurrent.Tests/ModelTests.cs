@@ -12,25 +12,6 @@ namespace Crosscurrent.Tests;
 
 public class ModelTests
 {
-    /// <summary>Ultra Sun with the model archives: dress tables, trainer and field packs, the Pokemon table
-    /// (species 1, one form) with its nine entries, and one map.</summary>
-    internal static string UltraSunModels(string dir)
-    {
-        byte[] Section(int n, int stride) { var b = new byte[4 + n * stride]; BitConverter.GetBytes(n).CopyTo(b, 0); for (int i = 4; i < b.Length; i++) b[i] = (byte)(i * 7); return b; }
-        byte[] Dress() => Synth.Pak([.. Enumerable.Range(0, 7).Select(s => Section(3, s == 6 ? 8 : 4))]);
-        byte[] Model() => Synth.Pak([0x17, 0x21, 0x12, 0x15, .. new byte[28]], [0, 0, 6, 0, .. new byte[12]]);
-        var table = new byte[807 * 4]; table[2] = 1;
-        var map = Synth.Pak([0x17, 0x21, 0x12, 0x15, .. new byte[28]], [0x13, 0x12, 0x04, 0x15, 0, 0, 0, 0, .. "texture"u8.ToArray(), .. new byte[9]]);
-        var files = new Dictionary<string, byte[]>
-        {
-            ["a/1/7/5"] = Synth.Garc([Dress()]), ["a/1/8/7"] = Synth.Garc([Dress()]),
-            ["a/1/7/4"] = Synth.Garc([Model(), Model(), Model()]), ["a/2/0/0"] = Synth.Garc([Model(), Model(), Model()]),
-            ["a/0/9/4"] = Synth.Garc([table, .. Enumerable.Range(0, 9).Select(_ => Model())]),
-            ["a/0/8/2"] = Synth.Garc([map]),
-        };
-        return Synth.Write(dir, "us-models.3ds", Synth.Ctr("CTR-P-A2AA", files));
-    }
-
     [Fact]
     public void ModelWriter_writes_bones_meshes_buffer_and_textures_and_leaves_out_silhouettes()
     {
@@ -78,7 +59,7 @@ public class ModelTests
     public void Dress_reads_both_tables_and_Export_merges_the_manifest_and_keeps_shading()
     {
         var dir = Synth.TempDir();
-        using var ctr = new Ctr(UltraSunModels(dir));
+        using var ctr = new Ctr(Gen7Tests.UltraSun(dir));
         var male = Dress.Read(ctr, true);
         Assert.Equal(3, male.Colors[2].Count);
         Assert.Equal(3, male.AccentIds.Count);
@@ -107,7 +88,7 @@ public class ModelTests
         var dir = Synth.TempDir();
         var outDir = Path.Combine(dir, "out");
         var ev = new Events();
-        Assert.Equal(6, await Extractors.Run(new ExtractRequest("gen7", UltraSunModels(dir), outDir, "models", false), ev, default));
+        Assert.Equal(6, await Extractors.Run(new ExtractRequest("gen7", Gen7Tests.UltraSun(dir), outDir, "models", false), ev, default));
         Assert.StartsWith("Only 0 models exported", ev.All.Single(e => e.Event == "error").Message);
         Assert.True(File.Exists(Path.Combine(outDir, ".partial", "models", "dress.json")));
         Assert.False(File.Exists(Cache.Marker(outDir, "models")));
