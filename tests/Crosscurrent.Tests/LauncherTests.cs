@@ -58,8 +58,7 @@ public class LauncherTests(StandIn server) : IClassFixture<StandIn>
     {
         var m = (await Updater.Fetch(Cfg().ActiveManifest))!;
         var dir = Synth.TempDir();
-        long last = 0;
-        await Updater.Install(m, dir, new Progress<(long done, long total)>(p => last = p.done));
+        await Updater.Install(m, dir, new Progress<(long, long)>());
         Assert.True(File.Exists(Path.Combine(dir, "Crosscurrent.exe")));
         Assert.Equal("1.0.0", Updater.Installed(dir));
 

@@ -136,7 +136,7 @@ public static class Badges {
     }
 
     // Crops to the opaque pixels and centres them on a transparent square.
-    internal static (int, int, byte[]) Square((int W, int H, byte[] Rgba) img) {
+    private static (int, int, byte[]) Square((int W, int H, byte[] Rgba) img) {
         int x0 = img.W, y0 = img.H, x1 = -1, y1 = -1;
         for (var y = 0; y < img.H; y++)
             for (var x = 0; x < img.W; x++)

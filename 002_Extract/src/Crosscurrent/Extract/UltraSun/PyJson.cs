@@ -30,11 +30,6 @@ public static class PyJson
                 foreach (var (k, x) in obj) { w.WritePropertyName(k); Write(w, x); }
                 w.WriteEndObject();
                 break;
-            case IDictionary map:
-                w.WriteStartObject();
-                foreach (DictionaryEntry e in map) { w.WritePropertyName(e.Key.ToString()!); Write(w, e.Value); }
-                w.WriteEndObject();
-                break;
             case IEnumerable list:
                 w.WriteStartArray();
                 foreach (var x in list) Write(w, x);
