@@ -50,9 +50,8 @@ public class FireRedDataTests
         var missing = await Assert.ThrowsAsync<ExtractException>(() => FrlgTrainers.Run(new ExtractRequest("gen3", rom, outDir, null, false), new Events(), default));
         Assert.Equal((6, "missing_input"), (missing.Code, missing.ErrorCode));
 
-        var items = Path.Combine(root, "ultrasun", "textall", "en");
-        Directory.CreateDirectory(items);
-        File.WriteAllText(Path.Combine(items, "items.json"), """{"1": {"name": "Master Ball"}, "17": {"name": "Potion"}}""");
+        // The Ultra Sun items file comes from the textall kind, run into the sibling cache folder.
+        Assert.Equal(0, await Extractors.Run(new ExtractRequest("gen7", Gen7Tests.UltraSun(root), Path.Combine(root, "ultrasun"), "textall", false), new Events(), default));
         var ev = new Events();
         await FrlgTrainers.Run(new ExtractRequest("gen3", rom, outDir, null, false), ev, default);
         using var doc = JsonDocument.Parse(File.ReadAllText(Path.Combine(outDir, "trainers", "trainers_layer.json")));

@@ -7,14 +7,17 @@ namespace Crosscurrent.Tests;
 
 public class Gen7Tests
 {
-    /// <summary>Ultra Sun: the text archive (names, categories, heights, weights), the species tables, item and
+    /// <summary>Ultra Sun: the text archive of each language (item names, species names, categories, heights, weights, dex text), the species tables, item and
     /// species icons, the cry archive and sound archive, the model archives, and a code of the version's size holding the TM list and
     /// the cry table (every species on wave archive 0 or 1; Deoxys with four forms).</summary>
     internal static string UltraSun(string dir)
     {
         var text = Enumerable.Range(0, 130).Select(i => GfText.EncodeFile(i switch
         {
+            40 => [.. Enumerable.Range(0, 20).Select(n => n switch { 1 => "Master Ball", 17 => "Potion", _ => $"Item {n}" })],
             60 => ["Egg", "Bulbasaur", "Ivysaur"],
+            124 => ["", "A seed.", " "],
+            125 => ["", "Moon seed.", "A bud."],
             121 => ["", "Seed", "Seed"],
             120 => ["", "2'04\"", "3'03\""],
             122 => ["", "15.2 lbs.", "28.7 lbs."],
@@ -39,7 +42,6 @@ public class Gen7Tests
         var map = Synth.Pak([0x17, 0x21, 0x12, 0x15, .. new byte[28]], [0x13, 0x12, 0x04, 0x15, 0, 0, 0, 0, .. "texture"u8.ToArray(), .. new byte[9]]);
         var files = new Dictionary<string, byte[]>
         {
-            ["a/0/3/2"] = Synth.Garc(text),
             ["a/0/6/1"] = Synth.Garc([.. Enumerable.Range(0, 300).Select(i => Synth.Bclim(8, 8, (byte)i, 10, 20))]),
             ["a/0/6/2"] = Synth.Garc([.. Enumerable.Range(0, 210).Select(i => Synth.Bclim(8, 16, 200, (byte)i, 20))]),
             ["a/0/1/1"] = Synth.Garc([Synth.Pak([.. Enumerable.Range(0, 729).Select(i => new byte[40])])]),
@@ -60,24 +62,34 @@ public class Gen7Tests
             ["a/0/8/2"] = Synth.Garc([map]),
             ["data/sound/niji_sound.bcsar"] = Synth.Csar(["PV001", .. Enumerable.Range(0, 520).Select(i => $"SE_{i:0000}")], cwar),
         };
+        // The game text of all ten languages (a/0/3/0..9); English is slot 2.
+        for (int slot = 0; slot < 10; slot++) files[$"a/0/3/{slot}"] = Synth.Garc(text);
         return Synth.Write(dir, "us.3ds", Synth.Ctr("CTR-P-A2AA", files, code));
     }
 
     [Fact]
     public async Task UltraSun_kinds_run_one_at_a_time_through_the_engine_and_a_full_run_stops_at_music()
     {
-        Assert.Equal(["text", "species", "icons", "cries", "sfx", "music", "models"], Extractors.KindsOf("gen7"));
+        Assert.Equal(["text", "textall", "species", "icons", "cries", "sfx", "music", "models"], Extractors.KindsOf("gen7"));
         var dir = Synth.TempDir();
         var rom = UltraSun(dir);
         var outDir = Path.Combine(dir, "out");
         JsonElement Json(string rel) { using var doc = JsonDocument.Parse(File.ReadAllText(Path.Combine(outDir, rel))); return doc.RootElement.Clone(); }
-        foreach (var kind in new[] { "text", "species", "icons", "cries", "sfx" })
+        foreach (var kind in new[] { "text", "textall", "species", "icons", "cries", "sfx" })
         {
             Assert.Equal(0, await Extractors.Run(new ExtractRequest("gen7", rom, outDir, kind, false), new Events(), default));
             Assert.True(File.Exists(Cache.Marker(outDir, kind)), kind);
         }
         Assert.Equal("Ivysaur", Json("text/species.json").GetProperty("tables").GetProperty("names")[2].GetString());
         Assert.Equal(0.711, Json("text/heights.json").GetProperty("h")[1].GetDouble());
+
+        // textall: every language's item names and dex text (Ultra Moon fills what Ultra Sun leaves blank), battle text of all ten.
+        Assert.Equal("Potion", Json("textall/zh-hant/items.json").GetProperty("17").GetProperty("name").GetString());
+        var dex = Json("textall/ja-kana/dex_entries.json").GetProperty("entries");
+        Assert.Equal(("A seed.", "A bud.", "Ultra Moon"), (dex.GetProperty("1").GetProperty("0").GetProperty("text").GetString(),
+            dex.GetProperty("2").GetProperty("0").GetProperty("text").GetString(), dex.GetProperty("2").GetProperty("0").GetProperty("version").GetString()));
+        Assert.Equal(2, dex.EnumerateObject().Count());
+        Assert.Equal(30, Json("textall/battlemsg_layer.json").GetProperty("rows").GetArrayLength());
 
         var personal = Json("species/personal.json").GetProperty("entries");
         Assert.Equal(807 + 3, personal.GetArrayLength());
@@ -97,7 +109,7 @@ public class Gen7Tests
         Assert.Equal(520, Json("sfx/index.json").GetProperty("se").EnumerateObject().Count());
         Assert.True(File.Exists(Path.Combine(outDir, "sfx", "se", "SE_0519.wav")));
 
-        // The whole run: the five kinds above are current, music needs the pinned vgmstream, which is not here.
+        // The whole run: the six kinds above are current, music needs the pinned vgmstream, which is not here.
         var ev = new Events();
         Assert.Equal(6, await Extractors.Run(new ExtractRequest("gen7", rom, outDir, null, false), ev, default));
         Assert.Equal(("music", "tool_missing"), (ev.All.First(e => e.Event == "kind").Kind, ev.All.Single(e => e.Event == "error").Code));

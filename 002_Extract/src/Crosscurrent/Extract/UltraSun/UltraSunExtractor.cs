@@ -1,7 +1,7 @@
 using Crosscurrent.Extract.Music;
 
 namespace Crosscurrent.Extract.UltraSun;
-/// <summary>Pokemon Ultra Sun: text, species, icons, cries, sound effects, music and models.</summary>
+/// <summary>Pokemon Ultra Sun: text, all-language text, species, icons, cries, sound effects, music and models.</summary>
 public sealed class UltraSunExtractor : IExtractor {
     private static readonly UltraSunMusic MusicKind = new();
     private static readonly CryExtractor CryKind = new();
@@ -13,6 +13,7 @@ public sealed class UltraSunExtractor : IExtractor {
     private static readonly Dictionary<string, Func<ExtractRequest, IProgress<ExtractEvent>, CancellationToken, Task>> Kinds_ =
         new() {
             ["text"] = UsumTextDump.Run,
+            ["textall"] = TextAll.Run,
             ["species"] = Species.Run,
             ["icons"] = Icons.Run,
             ["cries"] = (r, p, c) => CryKind.Run(r, p, c),
