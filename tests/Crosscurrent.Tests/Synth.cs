@@ -344,15 +344,16 @@ static class Synth
     }
 
     /// <summary>An RGBA8 (format 9) BCLIM of w x h (padded to 8), every texel the given colour.</summary>
-    public static byte[] Bclim(int w, int h, byte r, byte g, byte b, byte a = 255)
+    public static byte[] Bclim(int w, int h, byte r, byte g, byte b, byte a = 255, bool clim = false)
     {
         int pw = Math.Max(8, (int)System.Numerics.BitOperations.RoundUpToPowerOf2((uint)w));
         int ph = Math.Max(8, (int)System.Numerics.BitOperations.RoundUpToPowerOf2((uint)h));
         var d = new byte[pw * ph * 4 + 0x28];
         for (int i = 0; i < pw * ph; i++) { d[4 * i] = a; d[4 * i + 1] = b; d[4 * i + 2] = g; d[4 * i + 3] = r; }
         int f = pw * ph * 4;
-        Ascii(d, f, "CLIM"); Ascii(d, f + 0x14, "imag");
-        U16(d, f + 0x14 + 8, w); U16(d, f + 0x14 + 10, h); d[f + 0x14 + 14] = 9;
+        // RGBA8 (format 9): a FLIM footer keeps the format at imag+0x0E, a CLIM one at imag+0x0C (32-bit).
+        Ascii(d, f, clim ? "CLIM" : "FLIM"); Ascii(d, f + 0x14, "imag");
+        U16(d, f + 0x14 + 8, w); U16(d, f + 0x14 + 10, h); d[f + 0x14 + (clim ? 12 : 14)] = 9;
         return d;
     }
 

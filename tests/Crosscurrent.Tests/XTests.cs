@@ -1,3 +1,5 @@
+using System.Buffers.Binary;
+using System.IO.Compression;
 using System.Text.Json;
 using Crosscurrent.Extract;
 using Crosscurrent.Extract.UltraSun;
@@ -11,7 +13,7 @@ public class XTests
     {
         var files = new Dictionary<string, byte[]>
         {
-            ["a/1/0/4"] = Synth.Garc([.. Enumerable.Range(0, 8).Select(i => Synth.Bclim(16, 16, (byte)(30 * i), 100, 200))]),
+            ["a/1/0/4"] = Synth.Garc([.. Enumerable.Range(0, 8).Select(i => Synth.Bclim(16, 16, (byte)(30 * i), 100, 200, clim: true))]),
         };
         // Dex text per language: game slot 7 is X, slot 6 is Y (which only fills what X leaves empty).
         for (int slot = 2; slot <= 9; slot++)
@@ -31,6 +33,18 @@ public class XTests
         Assert.Equal(("x", "kalos"), (index.RootElement.GetProperty("game").GetString(), index.RootElement.GetProperty("region").GetString()));
         Assert.Equal("iceberg", index.RootElement.GetProperty("badges")[7].GetProperty("name").GetString());
         Assert.True(File.Exists(Cache.Marker(outDir, "badges")));
+        // The CLIM images are RGBA8, so badge 3 keeps its colour.
+        Assert.Equal([60, 100, 200, 255], FirstPixel(Path.Combine(outDir, "badges", "3.png")));
+    }
+
+    /// <summary>The first RGBA pixel of a PNG as Png.Write lays it out: IHDR, one IDAT, a filter byte before each row.</summary>
+    static byte[] FirstPixel(string png)
+    {
+        var d = File.ReadAllBytes(png);
+        using var z = new ZLibStream(new MemoryStream(d, 41, BinaryPrimitives.ReadInt32BigEndian(d.AsSpan(33))), CompressionMode.Decompress);
+        var px = new byte[5];
+        z.ReadExactly(px);
+        return px[1..];
     }
 
     [Fact]

@@ -21,9 +21,10 @@ public static class Bclim
     {
         var n = d.Length;
         // Header fields are read backwards from the end of the file, where the FLIM/CLIM block
-        // sits 0x28 bytes and the imag block 0x14 bytes before the end.
+        // sits 0x28 bytes and the imag block 0x14 bytes before the end. The format follows width
+        // and height at imag+0x0C in a CLIM footer (32-bit), at imag+0x0E in a FLIM one.
         if (n < 0x28 || (!Is(d, n - 0x28, "FLIM") && !Is(d, n - 0x28, "CLIM")) || !Is(d, n - 0x14, "imag")) throw new InvalidDataException("not a BCLIM");
-        return (BinaryPrimitives.ReadUInt16LittleEndian(d.AsSpan(n - 0x14 + 8)), BinaryPrimitives.ReadUInt16LittleEndian(d.AsSpan(n - 0x14 + 10)), d[n - 0x14 + 14]);
+        return (BinaryPrimitives.ReadUInt16LittleEndian(d.AsSpan(n - 0x14 + 8)), BinaryPrimitives.ReadUInt16LittleEndian(d.AsSpan(n - 0x14 + 10)), d[n - 0x14 + (Is(d, n - 0x28, "CLIM") ? 12 : 14)]);
     }
 
     private static bool Is(byte[] d, int o, string s) => d[o] == s[0] && d[o + 1] == s[1] && d[o + 2] == s[2] && d[o + 3] == s[3];
