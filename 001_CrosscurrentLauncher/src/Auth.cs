@@ -98,7 +98,8 @@ public sealed class Api
                 return await resp.Content.ReadFromJsonAsync<LoginPoll>(J, ct);
             }
             catch (OperationCanceledException) { return null; }
-            catch (HttpRequestException) { await Task.Delay(3000, ct); } // transient - keep polling
+            // transient - keep polling; a cancel during the wait also ends with null
+            catch (HttpRequestException) { try { await Task.Delay(3000, ct); } catch (OperationCanceledException) { return null; } }
         }
         return null;
     }
@@ -150,8 +151,14 @@ public sealed class Api
     public async Task<(CharacterInfo? character, string? error)> Create(
         string token, string name, string sex, string region, int starter)
     {
-        var r = await Http.SendAsync(
-            Req(HttpMethod.Post, "/v1/characters", token, new { name, sex, region, starter, appearance = 0 }));
+        HttpResponseMessage r;
+        // An unreachable server or a timeout is a failure too, reported like a server error.
+        try
+        {
+            r = await Http.SendAsync(
+                Req(HttpMethod.Post, "/v1/characters", token, new { name, sex, region, starter, appearance = 0 }));
+        }
+        catch { return (null, "server_error"); }
         if (r.IsSuccessStatusCode)
             return (await r.Content.ReadFromJsonAsync<CharacterInfo>(J), null);
         try

@@ -29,6 +29,7 @@ public partial class CharactersPage : UserControl
     private Api api = new(new Config());
     private List<CharacterInfo> characters = new();
     private CreationOptions? options;
+    private bool creating;
 
     // The Discord mark, traced once and shared by the welcome badge and the sign-in button.
     private const string DiscordPath = "M20.32 4.37a19.8 19.8 0 0 0-4.89-1.52.07.07 0 0 0-.08.04c-.21.38-.44.87-.61 1.25a18.27 18.27 0 0 0-5.49 0 12.64 12.64 0 0 0-.62-1.25.08.08 0 0 0-.08-.04 19.74 19.74 0 0 0-4.88 1.52.07.07 0 0 0-.03.03C.53 9.05-.32 13.58.1 18.06a.08.08 0 0 0 .03.06 19.9 19.9 0 0 0 5.99 3.03.08.08 0 0 0 .08-.03c.46-.63.87-1.3 1.23-1.99a.08.08 0 0 0-.04-.11 13.1 13.1 0 0 1-1.87-.89.08.08 0 0 1-.01-.13l.37-.29a.07.07 0 0 1 .08-.01c3.93 1.79 8.18 1.79 12.06 0a.07.07 0 0 1 .08.01l.37.29a.08.08 0 0 1-.01.13 12.3 12.3 0 0 1-1.87.89.08.08 0 0 0-.04.11c.36.7.77 1.36 1.22 1.99a.08.08 0 0 0 .09.03 19.84 19.84 0 0 0 6-3.03.08.08 0 0 0 .03-.06c.5-5.18-.84-9.67-3.55-13.66a.06.06 0 0 0-.03-.03zM8.02 15.33c-1.18 0-2.16-1.08-2.16-2.42s.96-2.42 2.16-2.42c1.21 0 2.18 1.1 2.16 2.42 0 1.34-.96 2.42-2.16 2.42zm7.97 0c-1.18 0-2.15-1.08-2.15-2.42s.95-2.42 2.15-2.42c1.21 0 2.18 1.1 2.16 2.42 0 1.34-.95 2.42-2.16 2.42z";
@@ -515,8 +516,8 @@ public partial class CharactersPage : UserControl
         string n = NameBox.Text ?? "";
         NameHint.Text = NameProblem(n) ?? "";
         // Create needs an appearance, a starter and a name of 1 to 12 characters with no problem
-        // found. The upper bound matches the text box's MaxLength.
-        CreateBtn.IsEnabled = sex != "" && starterIndex >= 0 && n.Length is >= 1 and <= 12
+        // found, and no create request still pending. The upper bound matches the text box's MaxLength.
+        CreateBtn.IsEnabled = !creating && sex != "" && starterIndex >= 0 && n.Length is >= 1 and <= 12
                               && NameProblem(n) == null;
     }
 
@@ -524,9 +525,11 @@ public partial class CharactersPage : UserControl
     {
         if (options == null) return;
         // Disabled for the length of the request, so a second press can't send a second create.
+        creating = true;
         CreateBtn.IsEnabled = false;
         var region = options.Regions[0];
         var (c, err) = await api.Create(session.Token, NameBox.Text!, sex, region.Id, region.Starters[starterIndex]);
+        creating = false;
         if (c == null)
         {
             CreateError.Text = err switch

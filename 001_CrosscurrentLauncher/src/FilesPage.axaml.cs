@@ -32,9 +32,8 @@ public partial class FilesPage : UserControl
         var (total, free, avail) = await System.Threading.Tasks.Task.Run(() =>
         {
             long total = 0;
-            // Any unreadable or vanished subfolder throws out of Task.Run and the await, so Update
-            // fails without setting Size or Free.
-            foreach (var f in new DirectoryInfo(dir).EnumerateFiles("*", SearchOption.AllDirectories)) total += f.Length;
+            // Unreadable or vanished subfolders are skipped, so Size and Free are still set.
+            foreach (var f in new DirectoryInfo(dir).EnumerateFiles("*", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true })) total += f.Length;
             try { var d = new DriveInfo(System.IO.Path.GetFullPath(dir)); return (total, d.TotalSize, d.AvailableFreeSpace); }
             catch { return (total, 0L, 0L); }
         });

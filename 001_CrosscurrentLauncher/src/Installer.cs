@@ -124,7 +124,7 @@ public static class Installer
 
         progress.Report((0.5, "Adding audio tools…"));
         await Task.Run(() => Tools.ExtractTo(Path.Combine(dir, "tools", "vgmstream")));
-        // Uninstall on Linux only deletes a folder holding this marker.
+        // Uninstall only deletes a folder holding this marker.
         await File.WriteAllTextAsync(Path.Combine(dir, ".installed"), Version);
 
         progress.Report((0.72, OperatingSystem.IsWindows() ? "Creating shortcuts…" : "Adding to your app menu…"));
@@ -157,8 +157,10 @@ public static class Installer
             try { Registry.CurrentUser.DeleteSubKeyTree(UninstallKey, throwOnMissingSubKey: false); } catch { }
 
             // The launcher can't delete itself while it is running, so a console
-            // waits for it to exit, then removes the folder – only if it is ours.
-            if (dir is { Length: > 0 } && File.Exists(Path.Combine(dir, ExeName)))
+            // waits for it to exit, then removes the folder – only if it is ours (the .installed
+            // marker, as on Linux below).
+            if (dir is { Length: > 0 } && File.Exists(Path.Combine(dir, ExeName))
+                && File.Exists(Path.Combine(dir, ".installed")))
             {
                 Process.Start(new ProcessStartInfo("cmd.exe", $"/c timeout /t 2 /nobreak >nul & rmdir /s /q \"{dir}\"")
                 {

@@ -50,9 +50,10 @@ public partial class SourcesPage : UserControl
 	/// <summary>Re-check what's in each slot, in the background.</summary>
 	public async Task Refresh()
 	{
-		// Every slot is identified off the UI thread on a snapshot of the paths. The results are
-		// then merged back here on the calling thread.
-		foreach (var (id, v) in await Task.Run(() => paths.ToDictionary(p => p.Key, p => Sources.Identify(p.Value))))
+		// Every slot is identified off the UI thread on a snapshot of the paths, taken here. The
+		// results are then merged back here on the calling thread.
+		var snapshot = paths.ToList();
+		foreach (var (id, v) in await Task.Run(() => snapshot.ToDictionary(p => p.Key, p => Sources.Identify(p.Value))))
 		{
 			// A file only counts if it still identifies as the slot it is filed under. A file that
 			// now reads as a different slot loses its verdict but keeps its path.

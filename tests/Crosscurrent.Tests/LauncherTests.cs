@@ -75,6 +75,9 @@ public class LauncherTests(StandIn server) : IClassFixture<StandIn>
         var start = await api.StartLogin();
         using (var waiting = new CancellationTokenSource(TimeSpan.FromSeconds(1)))
             Assert.Null(await api.WaitForLogin(start, waiting.Token));
+        // A refused poll (wrong secret) is retried after three seconds; a cancel in that wait also ends empty.
+        using (var retrying = new CancellationTokenSource(TimeSpan.FromSeconds(1)))
+            Assert.Null(await api.WaitForLogin(start with { Secret = "wrong" }, retrying.Token));
 
         using var http = new HttpClient();
         await http.GetStringAsync(start.LoginUrl + "?name=Ash");
@@ -110,6 +113,8 @@ public class LauncherTests(StandIn server) : IClassFixture<StandIn>
         Assert.Equal((null, "slots_full"), await api.Create(token, "Misty4", "female", region.Id, region.Starters[0]));
         Assert.Equal(["Misty0", "Misty1", "Misty2"], (await api.Characters(token)).Select(c => c.Name));
         Assert.Equal((null, "unauthorized"), await api.Create("nope", "Brock", "male", region.Id, region.Starters[0]));
+        // An unreachable server is an error code too, not an exception.
+        Assert.Equal((null, "server_error"), await new Api(new Config { GameApiUrl = "http://127.0.0.1:1" }).Create(token, "Brock", "male", region.Id, region.Starters[0]));
     }
 
     [Fact]
