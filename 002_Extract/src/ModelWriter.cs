@@ -93,7 +93,7 @@ internal sealed class ModelWriter
 			meshNames.Add(node);
 			meshes.Add(new { part, node = node ?? mat.Name, name = mat.Name, texture = mat.Texture0Name, offset = start, verts = pos.Count, idx = tris.Count,
 				scale = new[] { tm.Scale.X, tm.Scale.Y }, offsetUV = new[] { tm.Translation.X, tm.Translation.Y },
-				alphaTest = at.Enabled, alphaRef = at.Reference / 255f, mesh.Layer, mesh.Priority,
+				alphaTest = at.Enabled, alphaRef = at.Reference / 255f, layer = mesh.Layer, priority = mesh.Priority,
 				wrapU = mat.TextureMappers[0].WrapU.ToString(), wrapV = mat.TextureMappers[0].WrapV.ToString(),
 				blend = mat.MaterialParams.ColorOperation.BlendMode == PICABlendMode.Blend
 					? mat.MaterialParams.BlendFunction.ColorSrcFunc + "/" + mat.MaterialParams.BlendFunction.ColorDstFunc : null,

@@ -17,9 +17,9 @@ internal static class Scenery {
         // Entries are grouped in runs of 11 starting at entry 1, so entry 15 gives cell 12 and
         // entry 11 gives cell 1; entry 0 gives cell 0.
         int cell = entry - (entry - 1) % 11;                       // first entry of the zone cell
-        // Area loads scan from one cell before to one cell after (33 slots, clamped at 0) and
-        // always include the entry itself; Distinct drops it when it already lies in the range.
-        var slots = area ? Enumerable.Range(Math.Max(0, cell - 11), 33).Append(entry).Distinct()
+        // Area loads scan the entry itself first, then one cell before to one cell after (33
+        // slots, clamped at 0); Distinct drops the entry's second appearance in the range.
+        var slots = area ? Enumerable.Range(Math.Max(0, cell - 11), 33).Prepend(entry).Distinct()
                          : new[] { entry };
         foreach (int slot in slots) {
             if (slot >= g.Count) continue;
@@ -103,9 +103,9 @@ internal static class Scenery {
             float floorY = top.Min(i => P[i].Y);
             var lo = top.Aggregate(new Vector3(1e9f), (c, i) => Vector3.Min(c, P[i]));
             var hi = top.Aggregate(new Vector3(-1e9f), (c, i) => Vector3.Max(c, P[i]));
-            // The playfield box is widened by 15% of its size on each side; a 100-unit span gains
-            // 15 units per side.
-            var m = (hi - lo) * 0.15f; lo -= m; hi += m;
+            // The playfield box is widened in X and Z by 15% of its size on each side; a 100-unit
+            // span gains 15 units per side. Its height is left as it is.
+            var m = (hi - lo) * new Vector3(0.15f, 0, 0.15f); lo -= m; hi += m;
             var all = new ModelWriter(dir);
             int part = 0;
             foreach (string matName in new[] { anchor }.Concat(companions)) {

@@ -1,3 +1,4 @@
+using System.Buffers.Binary;
 using System.Text.Json;
 using Crosscurrent.Extract;
 using Crosscurrent.Extract.Roster;
@@ -13,7 +14,13 @@ public class FireRedDataTests
     public async Task Encounters_reads_the_wild_tables_and_refuses_another_game()
     {
         var dir = Synth.TempDir();
-        var rom = Synth.Write(dir, "fr.gba", Synth.FireRed());
+        var fr = Synth.FireRed();
+        // A second header for map 3.19 (an alternate variant, species 40 on) follows the first: the first is kept.
+        int second = 0x3C9CB8 + 20;
+        fr[second] = 3; fr[second + 1] = 19; BinaryPrimitives.WriteUInt32LittleEndian(fr.AsSpan(second + 4), 0x08010100);
+        BinaryPrimitives.WriteUInt32LittleEndian(fr.AsSpan(0x10104), 0x08010110);
+        for (int i = 0; i < 12; i++) BinaryPrimitives.WriteUInt16LittleEndian(fr.AsSpan(0x10112 + 4 * i), (ushort)(40 + i));
+        var rom = Synth.Write(dir, "fr.gba", fr);
         await EncountersKind.Run(new ExtractRequest("gen3", rom, dir, null, false), new Events(), default);
         using var doc = JsonDocument.Parse(File.ReadAllText(Path.Combine(dir, "encounters", "frlg.json")));
         // The shipped continent keys name no map, so the one map with encounters is listed as unmapped.
@@ -22,7 +29,7 @@ public class FireRedDataTests
         Assert.Equal("grass", grass.GetProperty("method").GetString());
         Assert.Equal(16, grass.GetProperty("slots")[0].GetProperty("species").GetInt32());
         Assert.Equal(12, grass.GetProperty("slots").GetArrayLength());
-        Assert.Equal("3.19", doc.RootElement.GetProperty("manifest").GetProperty("unmapped")[0].GetString());
+        Assert.Equal("3.19", Assert.Single(doc.RootElement.GetProperty("manifest").GetProperty("unmapped").EnumerateArray()).GetString());
 
         var bare = Synth.Write(dir, "x.gba", Synth.Gba("BPRE", 0x1000, revision: 1));
         var ex = await Assert.ThrowsAsync<ExtractException>(() => EncountersKind.Run(new ExtractRequest("gen3", bare, dir, null, false), new Events(), default));

@@ -47,12 +47,17 @@ public class Gen3Tests
         var dir = Synth.TempDir();
         var em = Synth.FireRed();
         System.Text.Encoding.ASCII.GetBytes("BPEE").CopyTo(em, 0xAC);
+        // The track ends in a jump back to its note instead of an end: the song loops, with no tied note.
+        em[0x1106] = 0xB2; BitConverter.GetBytes(0x08001102).CopyTo(em, 0x1107);
         var rom = Synth.Write(dir, "em.gba", em);
         await new M4aExtractor().Run(new ExtractRequest("gen3", rom, dir, null, false), new Events(), default);
         using (var index = JsonDocument.Parse(File.ReadAllText(Path.Combine(dir, "music", "index.json"))))
         {
             Assert.Equal("emerald", index.RootElement.GetProperty("version").GetString());
-            Assert.Equal(2, index.RootElement.GetProperty("bgm").EnumerateObject().Count() + index.RootElement.GetProperty("me").EnumerateObject().Count());
+            var bgm = index.RootElement.GetProperty("bgm").EnumerateObject().Select(p => p.Value).ToList();
+            Assert.Equal(2, bgm.Count);
+            Assert.All(bgm, s => Assert.Equal((0, s.GetProperty("samples").GetInt32()), (s.GetProperty("loopStart").GetInt32(), s.GetProperty("loopEnd").GetInt32())));
+            Assert.InRange(bgm[0].GetProperty("secs").GetDouble(), 1, 2);
         }
         await Badges.Run(new ExtractRequest("gen3", rom, dir, "badges", false), new Events(), default);
         using (var badges = JsonDocument.Parse(File.ReadAllText(Path.Combine(dir, "badges", "index.json"))))

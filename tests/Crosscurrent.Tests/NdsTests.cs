@@ -2,6 +2,7 @@ using System.Text.Json;
 using Crosscurrent.Extract;
 using Crosscurrent.Extract.Badges;
 using Crosscurrent.Extract.Roster;
+using EncountersKind = Crosscurrent.Extract.Encounters.Encounters;
 
 namespace Crosscurrent.Tests;
 
@@ -26,6 +27,57 @@ public class NdsTests
         ["data/sound/gs_sound_data.sdat"] = Synth.Sdat("SEQ_GS_TITLE"),
         ["a/0/5/0"] = Synth.Narc(Synth.Nclr(128, c => c * 0x401 & 0x7FFF), Synth.Ncgr(Synth.Tiles(8, 64, 64))),
     });
+
+    /// <summary>A HeartGold with one wild table (morning grass: species 16, then empty slots) used by header 0,
+    /// whose place name is message 1 of msg.narc file 279; the ARM9 holds the 540-row map header table.</summary>
+    static byte[] HeartGoldWild()
+    {
+        var arm9 = new byte[13000];
+        int[] tpl = [0, 0, 1, 0, 2, 3, 4, 5, 0, 6];
+        for (int z = 0; z < 540; z++) arm9[24 * z] = (byte)(z == 0 ? 0 : 0xFF);
+        for (int i = 0; i < tpl.Length; i++) arm9[24 * i + 16] = (byte)tpl[i];
+        arm9[18] = 1;
+        new byte[] { 0x21, 0x06, 0xC0, 0xDE, 0xDE, 0xC0, 0x06, 0x21 }.CopyTo(arm9, 12988);
+        var wild = new byte[196];
+        wild[0] = 10; wild[8] = 5; wild[20] = 16;
+        var d = Synth.Nds("POKEMON HG", "IPKE", new Dictionary<string, byte[]>
+        {
+            ["poketool/person/wd/itor.narc"] = Synth.Narc(new byte[4]),
+            ["fielddata/encountdata/wild1.narc"] = Synth.Narc([.. Enumerable.Range(0, 7).Select(_ => new byte[4])]),
+            ["fielddata/encountdata/wild2.narc"] = Synth.Narc(wild),
+            ["msgdata/msg.narc"] = Synth.Narc([.. Enumerable.Range(0, 280).Select(i => i == 279 ? Synth.Gen4Text("Route", "New Bark") : new byte[4])]),
+        }, extra: arm9);
+        BitConverter.GetBytes(d.Length - arm9.Length).CopyTo(d, 0x20);
+        BitConverter.GetBytes(0x02000000).CopyTo(d, 0x28);
+        BitConverter.GetBytes(arm9.Length).CopyTo(d, 0x2C);
+        return d;
+    }
+
+    [Fact]
+    public async Task HeartGold_encounters_name_the_place_and_keep_a_group_with_empty_slots()
+    {
+        var dir = Synth.TempDir();
+        await EncountersKind.Run(new ExtractRequest("gen4", Synth.Write(dir, "hg.nds", HeartGoldWild()), dir, null, false), new Events(), default);
+        using var doc = JsonDocument.Parse(File.ReadAllText(Path.Combine(dir, "encounters", "hgss.json")));
+        var map = doc.RootElement.GetProperty("maps").GetProperty("unmapped:Z0");
+        Assert.Equal("New Bark", map.GetProperty("name").GetString());
+        var grass = Assert.Single(map.GetProperty("sets").EnumerateArray());
+        Assert.Equal([16, 0], grass.GetProperty("slots").EnumerateArray().Take(2).Select(x => x.GetProperty("species").GetInt32()));
+    }
+
+    [Fact]
+    public async Task Sdat_random_and_variable_operands_follow_the_command_and_its_leading_operands()
+    {
+        // A rest of random(48..48) ticks, variable 1 = 48, a rest of variable 1 ticks, end: 96 ticks at tempo 120, one second.
+        var sdat = Synth.Sdat("SEQ_TOWN01");
+        BitConverter.GetBytes(0x40).CopyTo(sdat, 0x110);
+        new byte[] { 0xA0, 0x80, 48, 0, 48, 0, 0xB0, 1, 48, 0, 0xA1, 0x80, 1, 0xFF }.CopyTo(sdat, 0x15C);
+        var dir = Synth.TempDir();
+        var rom = Synth.Write(dir, "pl.nds", Synth.Nds("POKEMON PL", "CPUE", new Dictionary<string, byte[]> { ["data/sound/pl_sound_data.sdat"] = sdat }));
+        Assert.Equal(0, await Extractors.Run(new ExtractRequest("gen4", rom, dir, "music", false), new Events(), default));
+        using var index = JsonDocument.Parse(File.ReadAllText(Path.Combine(dir, "music", "index.json")));
+        Assert.Equal(32769, index.RootElement.GetProperty("bgm").GetProperty("SEQ_TOWN01").GetProperty("Samples").GetInt32());
+    }
 
     static void AssertBadges(string outDir, string game, string first)
     {

@@ -180,6 +180,26 @@ static class Synth
         return d;
     }
 
+    /// <summary>A Gen 4 message file: each entry's offset and length XOR-keyed from the seed, each character keyed by a
+    /// step that starts at 0x91BD3 x (entry + 1) and grows by 0x493D; A-z and space, ended by 0xFFFF.</summary>
+    public static byte[] Gen4Text(params string[] lines)
+    {
+        const int seed = 0x1234;
+        var head = new byte[4 + 8 * lines.Length];
+        U16(head, 0, lines.Length); U16(head, 2, seed);
+        var body = new MemoryStream();
+        for (int m = 0; m < lines.Length; m++)
+        {
+            uint key = (uint)(seed * 765L * (m + 1) & 0xFFFF);
+            key |= key << 16;
+            int[] chars = [.. lines[m].Select(c => c == ' ' ? 478 : c >= 'a' ? 325 + c - 'a' : 299 + c - 'A'), 0xFFFF];
+            U32(head, 4 + 8 * m, (head.Length + body.Length) ^ key); U32(head, 8 + 8 * m, chars.Length ^ key);
+            int step = (int)(596947L * (m + 1) & 0xFFFF);
+            foreach (var c in chars) { body.Write(BitConverter.GetBytes((ushort)(c ^ step))); step = step + 0x493D & 0xFFFF; }
+        }
+        return [.. head, .. body.ToArray()];
+    }
+
     /// <summary>A NARC of the given members.</summary>
     public static byte[] Narc(params byte[][] members)
     {

@@ -31,7 +31,7 @@ internal static class CtrEnc
         if (slots.All(s => s.Species == 0)) return null;            // PokeSet requires >= 1 non-empty slot
         // Any nonzero species outside 1..807 aborts the whole extraction rather than dropping the
         // slot.
-        if (slots.Any(s => s.Species is <= 0 or > 807)) throw Encounters.Bad(method + ": species out of range");
+        if (slots.Any(s => s.Species > 807)) throw Encounters.Bad(method + ": species out of range");
         return Encounters.Set(method, null, rates, slots, cond);
     }
 

@@ -139,7 +139,7 @@ internal static class NdsEnc
             for (int c = 0; c < nch; c++)
             {
                 seq.Add(Encounters.U16(d, (int)off + 2 * c) ^ step);
-                step = step + 0x4925 & 0xFFFF;
+                step = step + 0x493D & 0xFFFF;
             }
 
             // 0xF100 escape: 15-bit words carrying 9-bit codes.
@@ -277,7 +277,7 @@ internal static class NdsEnc
     {
         var e = ents.ToArray();
         if (e.Length == 0 || e.All(x => x.S == 0)) return null;
-        if (e.Any(x => x.S is <= 0 or > 493)) throw Encounters.Bad($"{method}: species out of range");
+        if (e.Any(x => x.S > 493)) throw Encounters.Bad($"{method}: species out of range");
         return Encounters.Set(method, rate, rates, e.Select(x => (x.S, 0, x.Lv0, x.Lv1)), cond);
     }
 

@@ -185,13 +185,14 @@ static class Gba
                 missing.Add(id);
                 key = "unmapped:" + id;
             }
-            maps[key] = new JsonObject { ["sourceMapId"] = id, ["name"] = null, ["sets"] = sets };
+            // A map listed by several headers (alternate variants) keeps the first, default table.
+            maps.TryAdd(key, new JsonObject { ["sourceMapId"] = id, ["name"] = null, ["sets"] = sets });
         }
         var o = new JsonObject
         {
             ["manifest"] = Manifest("firered", Sha(rom.D), ("headerTable", $"0x{tab:x}"),
                 ("note", "LeafGreen tables differ and are not extracted (no LG ROM)"),
-                ("unmapped", Encounters.Arr(missing.Order(StringComparer.Ordinal)))),
+                ("unmapped", Encounters.Arr(missing.Distinct().Order(StringComparer.Ordinal)))),
             ["maps"] = Encounters.Sorted(maps)
         };
         return o;
@@ -233,9 +234,9 @@ static class Gba
             names[$"{a}.{b}"] = new JsonObject { ["mapsec"] = sec, ["name"] = nm };
             var sets = rom.Sets(p, "emerald");
             // Names are recorded for every header, but encounter entries only for maps with at
-            // least one set.
-            if (sets.Count > 0) maps[$"emerald:{a}.{b}"] =
-              new JsonObject { ["sourceMapId"] = $"{a}.{b}", ["name"] = nm, ["sets"] = sets };
+            // least one set; a map listed by several headers keeps the first, default table.
+            if (sets.Count > 0) maps.TryAdd($"emerald:{a}.{b}",
+              new JsonObject { ["sourceMapId"] = $"{a}.{b}", ["name"] = nm, ["sets"] = sets });
         }
         var o = new JsonObject
         {

@@ -234,9 +234,9 @@ public static class M4a
             }
             f++;
             if(tr.All(t=>t.Done)) break;
-            // Stops once a jump has occurred and every running track is matched by some other
-            // track holding a tie. The loop is taken from the latest recorded jump.
-            if(jumps.Count>0 && tr.All(t=>t.Done || Enumerable.Range(0,tr.Count).Any(u=>u!=tr.IndexOf(t) && tr[u].Live.Any(l=>l.Tie)))){
+            // Stops once every running track has jumped back. The loop is taken from the latest
+            // recorded jump.
+            if(jumps.Count>0 && tr.All(t=>t.Done || t.Goto!=null)){
                 var bestj=jumps[0]; foreach(var jj in jumps) if(jj.Frame>bestj.Frame) bestj=jj;
                 jump=(bestj.Target,bestj.Frame); break;
             }

@@ -11,15 +11,18 @@ public sealed class Nds : IDisposable {
 
     public Nds(string path) {
         f = new(path, FileMode.Open, FileAccess.Read, FileShare.Read, 1 << 16, FileOptions.RandomAccess);
-        var h = ReadAt(0, 0x50);
-        Title = Encoding.ASCII.GetString(h, 0, 12).TrimEnd('\0');
-        Code = Encoding.ASCII.GetString(h, 12, 4);
-        // The FAT is 8 bytes per file, holding a start and end offset, and the FNT size is read
-        // from header offset 0x44.
-        var fntOff = BitConverter.ToUInt32(h, 0x40); var fatOff = BitConverter.ToUInt32(h, 0x48); var fatSize = BitConverter.ToUInt32(h, 0x4C);
-        var fatB = ReadAt(fatOff, (int)fatSize);
-        var fntB = ReadAt(fntOff, (int)BitConverter.ToUInt32(h, 0x44));
-        Walk(0xF000, "", 0, fntB, fatB);
+        // A header or table that can't be read closes the file before the error goes on.
+        try {
+            var h = ReadAt(0, 0x50);
+            Title = Encoding.ASCII.GetString(h, 0, 12).TrimEnd('\0');
+            Code = Encoding.ASCII.GetString(h, 12, 4);
+            // The FAT is 8 bytes per file, holding a start and end offset, and the FNT size is read
+            // from header offset 0x44.
+            var fntOff = BitConverter.ToUInt32(h, 0x40); var fatOff = BitConverter.ToUInt32(h, 0x48); var fatSize = BitConverter.ToUInt32(h, 0x4C);
+            var fatB = ReadAt(fatOff, (int)fatSize);
+            var fntB = ReadAt(fntOff, (int)BitConverter.ToUInt32(h, 0x44));
+            Walk(0xF000, "", 0, fntB, fatB);
+        } catch { f.Dispose(); throw; }
     }
 
     private byte[] ReadAt(long pos, int n) {

@@ -113,14 +113,8 @@ public static class SdatSequencer
                         int fi = -1, lo = 0, hi = 0;
                         while (cmd is 0xA0 or 0xA1 or 0xA2)
                         {
-                            if (cmd == 0xA0)
-                            {
-                                lo = (short)(data[T.Pos] | (data[T.Pos + 1] << 8));
-                                hi = (short)(data[T.Pos + 2] | (data[T.Pos + 3] << 8));
-                                rand = true;
-                                T.Pos += 4;
-                            }
-                            else if (cmd == 0xA1) fi = Rd8(T);
+                            if (cmd == 0xA0) rand = true;
+                            else if (cmd == 0xA1) fi = 0;
                             else cond = !endWalk;
                             cmd = Rd8(T);
                         }
@@ -132,6 +126,15 @@ public static class SdatSequencer
                             char c = kind[k];
                             if (k == kind.Length - 1 && (rand || fi >= 0))
                             {
+                                // The random range (two s16) or the variable index (u8) stands in
+                                // for the last operand, after the command and its leading operands.
+                                if (rand)
+                                {
+                                    lo = (short)(data[T.Pos] | (data[T.Pos + 1] << 8));
+                                    hi = (short)(data[T.Pos + 2] | (data[T.Pos + 3] << 8));
+                                    T.Pos += 4;
+                                }
+                                else fi = Rd8(T);
                                 ops[k] = rand ? Rand16(lo, hi) : stackVar[fi & 31];
                                 continue;
                             }

@@ -38,7 +38,7 @@ public static class DexOrder
                 Scan(req.RomPath, "unova", [.. Enumerable.Range(494, 156)], 156, lists, prov);
                 break;
             case "x":
-                Pack(req.RomPath, "a/1/3/9", 10, 768, 721, [("kalos_central", 1, 153), ("kalos_coastal", 2, 153), ("kalos_mountain", 3, 151)], lists, prov);
+                Pack(req.RomPath, "a/1/3/9", 10, 768, 721, [("kalos_central", 1, 150), ("kalos_coastal", 2, 153), ("kalos_mountain", 3, 151)], lists, prov);
                 break;
             case "ultrasun":
                 Pack(req.RomPath, "a/1/5/6", 12, 807, 807, [("alola", 1, 403), ("melemele", 2, 150), ("akala", 3, 160), ("ulaula", 4, 160), ("poni", 5, 130)], lists, prov);
