@@ -39,8 +39,8 @@ public partial class CharactersPage : UserControl
         InitializeComponent();
         // If the traced path fails to parse, a simple speech-bubble shape keeps both icons from
         // rendering empty.
-        try { DiscordMark.Data = DiscordMark2.Data = StreamGeometry.Parse(DiscordPath); }
-        catch { DiscordMark.Data = DiscordMark2.Data = StreamGeometry.Parse("M4 4h16v12H7l-3 3z"); }
+        try { DiscordMark.Data = SignInDiscordMark.Data = StreamGeometry.Parse(DiscordPath); }
+        catch { DiscordMark.Data = SignInDiscordMark.Data = StreamGeometry.Parse("M4 4h16v12H7l-3 3z"); }
     }
 
     public async Task Load(Config c, Session s, Api a)

@@ -44,7 +44,7 @@ public static class Extractor
         // Generations the in-process extractors handle never reach the script, so the up-to-date
         // check below applies only to the script path.
         if (Extractors.Has(gen))
-            return await Task.Run(() => Extractors.Run(new Crosscurrent.Extract.ExtractRequest(gen, romPath, CacheDir(game), null, force),
+            return await Task.Run(() => Extractors.Run(new ExtractRequest(gen, romPath, CacheDir(game), null, force),
                                                         progress, ct));
         var cmd = Command();
         // No override and no script found means this generation can't be extracted, and code 7

@@ -189,7 +189,7 @@ namespace Crosscurrent.Launcher
         private async Task Intro(int delay)
         {
             await Task.Delay(delay);
-            foreach (var c in new Control[] { Sidebar, Motto, Scrawl, PlayRow, Strip, Card1, Card2, Card3, Card4, FooterBar })
+            foreach (var c in new Control[] { Sidebar, Motto, Scrawl, PlayRow, Strip, FeaturedCard, NewsCard, StatusCard, TravelersCard, FooterBar })
             { c.Classes.Remove("pre"); await Task.Delay(70); }
             await Task.Delay(800);
             // The frost mask is a VisualBrush snapshot of UiLayer, so it is captured again after

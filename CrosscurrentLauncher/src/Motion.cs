@@ -59,7 +59,7 @@ public static class Motion
     /// An existing TranslateTransform is reused. Any other kind of transform is replaced.
     /// </summary>
     public static TranslateTransform EnsureTranslateTransform(Visual v)
-        => v.RenderTransform as TranslateTransform ?? new TranslateTransform().Also_(t => v.RenderTransform = t);
+        => v.RenderTransform as TranslateTransform ?? new TranslateTransform().Also(t => v.RenderTransform = t);
 
     // Fade+rise presets
     public static Task Rise(Visual v, double ms = 420, double delayMs = 0, double dy = 16, CancellationToken ct = default)
@@ -74,4 +74,4 @@ public static class Motion
 /// <summary>
 /// Runs f on t, then returns the same t so the call can be chained.
 /// </summary>
-static class MotionExt { public static T Also_<T>(this T t, Action<T> f) { f(t); return t; } }
+static class MotionExt { public static T Also<T>(this T t, Action<T> f) { f(t); return t; } }

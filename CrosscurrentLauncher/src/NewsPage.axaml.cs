@@ -59,10 +59,10 @@ public partial class NewsPage : UserControl
             return;
         }
 
-        RTagText.Text = it.Tag;
-        RTitle.Text = it.Title;
-        RDate.Text = it.Date;
-        RBody.Text = it.Body;
+        ReaderTagText.Text = it.Tag;
+        ReaderTitle.Text = it.Title;
+        ReaderDate.Text = it.Date;
+        ReaderBody.Text = it.Body;
         // Over 420 ms the reader fades in from transparent and slides from 14 px right to rest.
         Reader.Offset = new Avalonia.Vector(0, 0);
         var tr = Motion.EnsureTranslateTransform(Reader);

@@ -10,7 +10,6 @@ using Avalonia.Media;
 using Avalonia.Media.Transformation;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
-using Crosscurrent.Launcher;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 
@@ -52,7 +51,7 @@ public partial class SettingsPage : UserControl
         Add("Graphics", Graphics);
         if (OperatingSystem.IsLinux())
         {
-            Add("Proton", Proton_);
+            Add("Proton", ProtonTab);
             Add("Gamescope", Gamescope);
             Add("Advanced", Advanced);
         }
@@ -89,7 +88,7 @@ public partial class SettingsPage : UserControl
         current = index;
 
         for (int i = 0; i < tabs.Count; i++)
-                        tabs[i].Button.Classes.Set("on", i == index);
+            tabs[i].Button.Classes.Set("on", i == index);
         MovePill(tabs[index].Button, animate);
 
         if (animate && shown != null)
@@ -310,29 +309,29 @@ public partial class SettingsPage : UserControl
 
     private Control General()
     {
-        var body1 = new StackPanel();
-        body1.Children.Add(Tile("Close when the game starts", "Otherwise it stays open in the background.",
+        var launcherBody = new StackPanel();
+        launcherBody.Children.Add(Tile("Close when the game starts", "Otherwise it stays open in the background.",
             Switch(cfg.CloseOnLaunch, v => cfg.CloseOnLaunch = v)));
-        body1.Children.Add(Tile("Check for updates on start", "Looks for a newer version every time it opens.",
+        launcherBody.Children.Add(Tile("Check for updates on start", "Looks for a newer version every time it opens.",
             Switch(cfg.AutoUpdate, v => cfg.AutoUpdate = v)));
-        body1.Children.Add(Tile("Update channel", "Beta gets changes earlier and may be less stable.",
+        launcherBody.Children.Add(Tile("Update channel", "Beta gets changes earlier and may be less stable.",
             Choice(new[] { ("stable", "Stable"), ("beta", "Beta") }, cfg.Channel, v => cfg.Channel = v,
                 140, source: true)));
 
-        var body2 = new StackPanel();
-        body2.Children.Add(Tile("Game server", "Sign-in, characters and saves.",
+        var connectionBody = new StackPanel();
+        connectionBody.Children.Add(Tile("Game server", "Sign-in, characters and saves.",
             Text(cfg.GameApiUrl, v => cfg.GameApiUrl = v, "https://api.game-server.example"), stack: true));
-        body2.Children.Add(Tile("Launcher service", "News, versions and server status.",
+        connectionBody.Children.Add(Tile("Launcher service", "News, versions and server status.",
             Text(cfg.ApiUrl, v => cfg.ApiUrl = v, "https://…workers.dev", source: true), stack: true));
 
         return Columns(
-            Card("Launcher", "How the launcher behaves.", body1),
-            Card("Connection", "Only change these if you were given different addresses.", body2));
+            Card("Launcher", "How the launcher behaves.", launcherBody),
+            Card("Connection", "Only change these if you were given different addresses.", connectionBody));
     }
 
     private Control Graphics()
     {
-        var card1 = Card("Game", "Passed to the game when you press Play.", new StackPanel
+        var game = Card("Game", "Passed to the game when you press Play.", new StackPanel
         {
             Children =
             {
@@ -347,20 +346,20 @@ public partial class SettingsPage : UserControl
         // The upscaling and tools flags go through Proton and Gamescope,
         // so only Linux shows them.
         if (!OperatingSystem.IsLinux())
-            return Columns(card1, new Panel());
+            return Columns(game, new Panel());
 
-        var proton = Card("Upscaling", "Swaps in newer upscalers through Proton.",
-            Tiles(1, LaunchCatalog.Flags.Where(f => f.Group == "Display & upscaling").Select(FlagTile)));
+        var upscaling = Card("Upscaling", "Swaps in newer upscalers through Proton.",
+            Tiles(1, LaunchCatalog.Flags.Where(f => f.Group == LaunchCatalog.DisplayGroup).Select(FlagTile)));
 
         var tools = Card("Performance & overlays", null,
-            Tiles(2, LaunchCatalog.Flags.Where(f => f.Group == "Performance & tools").Select(FlagTile)));
+            Tiles(2, LaunchCatalog.Flags.Where(f => f.Group == LaunchCatalog.ToolsGroup).Select(FlagTile)));
 
-        var right = new StackPanel { Spacing = 14, Children = { card1, tools } };
+        var right = new StackPanel { Spacing = 14, Children = { game, tools } };
 
-        return Columns(right, proton);
+        return Columns(right, upscaling);
     }
 
-    private Control Proton_()
+    private Control ProtonTab()
     {
         var installs = Proton.Find();
         // An empty path asks for the automatic pick, which matches the first choice's id below.
@@ -390,7 +389,7 @@ public partial class SettingsPage : UserControl
                 Children = { version, umu }
             });
         var options = Card("Proton options", null,
-            Tiles(3, LaunchCatalog.Flags.Where(f => f.Group == "Proton").Select(FlagTile)));
+            Tiles(3, LaunchCatalog.Flags.Where(f => f.Group == LaunchCatalog.ProtonGroup).Select(FlagTile)));
 
         return new StackPanel { Spacing = 14, Children = { compat, options } };
     }
@@ -419,16 +418,16 @@ public partial class SettingsPage : UserControl
 
         // Sizes and rates as labelled boxes; empty removes the value.
         var nums = new UniformGrid { Columns = 5, Margin = new(0, 2, 8, 10) };
-        foreach (var (id, label, hint, key) in LaunchCatalog.GsValues)
+        foreach (var (key, label, arg, placeholder) in LaunchCatalog.GsValues)
         {
-            var box = Text(cfg.Opts.GetValueOrDefault(id, ""), v =>
+            var box = Text(cfg.Opts.GetValueOrDefault(key, ""), v =>
             {
                 // An empty box deletes the key so the option falls back to automatic rather than
                 // being stored as "".
-                if (v.Length == 0) cfg.Opts.Remove(id); else cfg.Opts[id] = v;
+                if (v.Length == 0) cfg.Opts.Remove(key); else cfg.Opts[key] = v;
             }, "Auto");
-            // Trim drops the trailing spaces when key is empty.
-            ToolTip.SetTip(box, $"{hint}   {key}".Trim());
+            // Trim drops the trailing spaces when placeholder is empty.
+            ToolTip.SetTip(box, $"{arg}   {placeholder}".Trim());
             nums.Children.Add(new StackPanel
             {
                 Spacing = 5, Margin = new(0, 0, 10, 8),
@@ -439,7 +438,7 @@ public partial class SettingsPage : UserControl
 
         // The master flag is left out because it already sits in the card header as the status
         // switch.
-        body.Children.Add(Tiles(3, LaunchCatalog.Flags.Where(f => f.Group == "Gamescope" && f.Id != "gamescope").Select(FlagTile)));
+        body.Children.Add(Tiles(3, LaunchCatalog.Flags.Where(f => f.Group == LaunchCatalog.GamescopeGroup && f.Id != "gamescope").Select(FlagTile)));
 
         var status = new StackPanel
         {

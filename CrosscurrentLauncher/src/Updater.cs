@@ -13,13 +13,13 @@ namespace Crosscurrent.Launcher;
 // The server status.
 public sealed record ServerStatus(string State, string Message, int? Travelers, long Updated);
 
-// The launcher manifest: the {version, url, sha256} of the launcher zip, plus the
+// The launcher manifest: the {version, url, sha256} of the game zip, plus the
 // "what's new" announcement (Notes/Title/Date).
 public sealed record Manifest(string Version, string Url, string Sha256,
     string Notes, string? Title = null, string? Date = null);
 
-// Self-updater: fetches the manifest, downloads and verifies the launcher zip,
-// extracts it over the launcher dir and records the installed version.
+// Game updater: fetches the manifest, downloads and verifies the game zip,
+// extracts it over the game folder and records the installed version.
 public static class Updater
 {
     static readonly HttpClient Http = new() { Timeout = TimeSpan.FromMinutes(30) };
@@ -41,7 +41,7 @@ public static class Updater
             new JsonSerializerOptions { PropertyNameCaseInsensitive = true }, cts.Token);
     }
 
-    // Download + verify the launcher zip, extract it INTO the launcher dir, write the
+    // Download + verify the game zip, extract it INTO the game folder, write the
     // version marker. Throws on any failure.
     public static async Task Install(Manifest m, string dir, IProgress<(long done, long total)> progress, CancellationToken ct = default)
     {
