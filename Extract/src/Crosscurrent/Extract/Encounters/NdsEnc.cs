@@ -266,7 +266,7 @@ internal static class NdsEnc
     private static Hg Parse(byte[] d)
     {
         int[] U(int o, int n) => Enumerable.Range(0, n).Select(i => (int)Encounters.U16(d, o + 2 * i)).ToArray();
-        (int, int, int)[] T(int o, int n) => Enumerable.Range(0, n).Select(i => ((int)d[o + 4 * i], (int)d[o + 4 * i + 1], (int)Encounters.U16(d, o + 4 * i + 2))).ToArray();
+        (int, int, int)[] T(int o, int n) => Enumerable.Range(0, n).Select(i => ((int)d[o + 4 * i], (int)d[o + 4 * i + 1], Encounters.U16(d, o + 4 * i + 2))).ToArray();
         return new(
             d[..6].Select(x => (int)x).ToArray(), d[8..20].Select(x => (int)x).ToArray(),
             new() { ["morning"] = U(20, 12), ["day"] = U(44, 12), ["night"] = U(68, 12) },
@@ -363,7 +363,7 @@ internal static class NdsEnc
         NdsEnc.Narc wild = N(rom, "fielddata/encountdata/wild2.narc");
         System.Text.Json.Nodes.JsonArray[] rowSets = Enumerable.Range(0, wild.Count).Select(i => HgSets(Parse(wild.Raw(i)))).ToArray();
         var johto = Encounters.Region("johto");
-        Dictionary<string, System.Text.Json.Nodes.JsonObject> o_ = new();
+        Dictionary<string, System.Text.Json.Nodes.JsonObject> maps = new();
         Dictionary<string, System.Text.Json.Nodes.JsonObject> names_ = new();
         var unmapped = new List<string>();
         var claimed = new HashSet<int>();
@@ -381,7 +381,7 @@ internal static class NdsEnc
                 unmapped.Add($"Z{z}");
             }
 
-            o_[key] = new System.Text.Json.Nodes.JsonObject
+            maps[key] = new System.Text.Json.Nodes.JsonObject
             {
                 ["sourceMapId"] = $"{z}",
                 ["name"] = zone,
@@ -400,7 +400,7 @@ internal static class NdsEnc
         for (int i = 0; i < wild.Count; i++)
         {
             if (claimed.Contains(i) || rowSets[i].Count == 0) continue;
-            o_[$"hgss:{i}"] = new System.Text.Json.Nodes.JsonObject
+            maps[$"hgss:{i}"] = new System.Text.Json.Nodes.JsonObject
             {
                 ["sourceMapId"] = $"file{i}",
                 ["name"] = null,
@@ -415,7 +415,7 @@ internal static class NdsEnc
             ["manifest"] = Manifest("heartgold", Encounters.Sha256(path), "Crosscurrent.Extract/Encounters",
                 ("unmapped", Encounters.Arr(unmapped.OrderBy(s => int.Parse(s[1..])))), ("orphanFiles", Encounters.Arr(orphans)),
                 ("note", "keys johto:Z<header index>; wildFile = a/0/3/7 index (several zones may share one); swarm sets = one 100% slot (game replaces grass slot 0); radio sets = hoenn/sinnoh sound replacing grass slots 2,3; fishing slot rates old 60/30/5/4/1, good/super 40/40/15/4/1 (verify)")),
-            ["maps"] = Encounters.Sorted(o_),
+            ["maps"] = Encounters.Sorted(maps),
             ["mapNames"] = Encounters.Sorted(names_, k => int.Parse(k[1..])),
         };
     }
@@ -482,7 +482,7 @@ internal static class NdsEnc
             }
         }
 
-        var o_ = new Dictionary<string, System.Text.Json.Nodes.JsonObject>();
+        var maps = new Dictionary<string, System.Text.Json.Nodes.JsonObject>();
         foreach ((int file, List<int> headers) in byFile)
         {
             byte[] d = data.Raw(file);
@@ -534,7 +534,7 @@ internal static class NdsEnc
             {
                 foreach (int h in headers)
                 {
-                    o_[$"platinum:{h}"] = new System.Text.Json.Nodes.JsonObject
+                    maps[$"platinum:{h}"] = new System.Text.Json.Nodes.JsonObject
                     {
                         ["sourceMapId"] = $"{h}",
                         ["name"] = mapNames[$"{h}"]!["name"]?.DeepClone(),
@@ -551,7 +551,7 @@ internal static class NdsEnc
                 ("headerTable", $"arm9+0x{best.Phase * 2 + (best.Start + 4) * 24:X}"),
                 ("unmapped", new System.Text.Json.Nodes.JsonArray()),
                 ("note", "keys platinum:<map header id>; several headers may share one encounter file. Species ids are national already. Time: base table = morning, day/night replace slots 2,3; radar replaces 4,5,10,11; swarm[0] replaces slot 0 (swarm[1] not emitted); dual-slot cart tables replace slots 8,9 (conditions.dualSlot). Fishing uses per-rod fixed rates old 60/30/5/4/1, good/super 40/40/15/4/1.")),
-            ["maps"] = Encounters.Sorted(o_, NumKey),
+            ["maps"] = Encounters.Sorted(maps, NumKey),
             ["mapNames"] = mapNames,
         };
     }
@@ -565,7 +565,7 @@ internal static class NdsEnc
         NdsEnc.Narc enc = N(rom, "");
         var names = Text5(N(rom, "")[89]);
         byte[] zones = N(rom, "")[0];
-        var o_ = new Dictionary<string, System.Text.Json.Nodes.JsonObject>();
+        var maps = new Dictionary<string, System.Text.Json.Nodes.JsonObject>();
         var mapNames = new System.Text.Json.Nodes.JsonObject();
         for (int z = 0; z < zones.Length / 48; z++)
         {
@@ -597,7 +597,7 @@ internal static class NdsEnc
 
             if (sets.Count > 0)
             {
-                o_[$"black:{z}"] = new System.Text.Json.Nodes.JsonObject
+                maps[$"black:{z}"] = new System.Text.Json.Nodes.JsonObject
                 {
                     ["sourceMapId"] = $"{z}",
                     ["name"] = mapNames[$"{z}"]!["name"]?.DeepClone(),
@@ -612,7 +612,7 @@ internal static class NdsEnc
             ["manifest"] = Manifest("black", Encounters.Sha256(path), "Crosscurrent.Extract/Encounters",
                 ("unmapped", new System.Text.Json.Nodes.JsonArray()),
                 ("note", "keys black:<zone id>; season-dependent tables carry conditions.season, identical-in-all-seasons tables carry none. Rods are not split in BW (one fishing table). Forms from species>>11.")),
-            ["maps"] = Encounters.Sorted(o_, NumKey),
+            ["maps"] = Encounters.Sorted(maps, NumKey),
             ["mapNames"] = mapNames,
         };
     }

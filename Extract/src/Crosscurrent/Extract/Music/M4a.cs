@@ -79,8 +79,8 @@ public static class M4a
         while(n>0){ int? h0=Rp(d,boff); if(h0 is null||d[h0.Value]!=0) break; boff+=8; n--; }
         // A header pointer that fails Rp is stored as -1; callers test Hdr>=0 before indexing.
         for(int i=0;i<n;i++) r.Add(new Song(i, Rp(d,boff+i*8)??-1,
-            (int)BinaryPrimitives.ReadUInt16LittleEndian(d.AsSpan(boff+i*8+4,2)),
-            (int)BinaryPrimitives.ReadUInt16LittleEndian(d.AsSpan(boff+i*8+6,2))));
+            BinaryPrimitives.ReadUInt16LittleEndian(d.AsSpan(boff+i*8+4,2)),
+            BinaryPrimitives.ReadUInt16LittleEndian(d.AsSpan(boff+i*8+6,2))));
         return r;
     }
 

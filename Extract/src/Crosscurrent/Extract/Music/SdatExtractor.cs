@@ -108,7 +108,7 @@ public sealed partial class SdatExtractor : IExtractor
 
         var index = JsonSerializer.Serialize(new
         {
-            game, rate = 32768,
+            game, rate = SdatMixer.SR,
             bgm = Index(rows, "bgm"), me = Index(rows, "me"),
         }, new JsonSerializerOptions { WriteIndented = true });
         File.WriteAllText(Path.Combine(mdir, "index.json"), index);
@@ -124,8 +124,8 @@ public sealed partial class SdatExtractor : IExtractor
             var map = new Dictionary<string, object>();
             // Names are the dictionary keys, so a repeated name keeps only its last row.
             foreach (var r in rows) if (r.Kind == kind)
-                map[r.Name] = new { r.File, r.Kind, rate = 32768, channels = 2,
-                                    r.Samples, r.LoopStart, r.LoopEnd, seconds = r.Samples / 32768d,
+                map[r.Name] = new { r.File, r.Kind, rate = SdatMixer.SR, channels = 2,
+                                    r.Samples, r.LoopStart, r.LoopEnd, seconds = r.Samples / (double)SdatMixer.SR,
                                     renderSec = r.Secs, r.Rms, r.Peak };
             return map;
         }

@@ -243,7 +243,7 @@ public static class SdatMixer
 
             int bs = zone.Note;
             double p = 0;
-            var wd_ = wv?.Data;
+            var wdata = wv?.Data;
             int wend = wv?.End ?? 0, wloop = wv?.Loop ?? -1, rate = wv?.Rate ?? 0;
             int wlp = Math.Max(wend - wloop, 1);
             double duty = zone.Sw < 7 ? (zone.Sw + 1) / 8.0 : 0;
@@ -264,11 +264,11 @@ public static class SdatMixer
                 {
                     double ps = p;
                     if (wloop >= 0 && ps >= wend) ps = wloop + (ps - wloop) % wlp;
-                    if (wd_!.Length > 1 && ps < wend - 1)
+                    if (wdata!.Length > 1 && ps < wend - 1)
                     {
-                        int p2 = Math.Min((int)ps, wd_.Length - 2);
+                        int p2 = Math.Min((int)ps, wdata.Length - 2);
                         float fq = (float)(ps - p2);
-                        sa = wd_[p2] * (1 - fq) + wd_[p2 + 1] * fq;
+                        sa = wdata[p2] * (1 - fq) + wdata[p2 + 1] * fq;
                     }
                     else sa = 0;
                     p += rate / (double)SR * Math.Pow(2, (x.Key - bs + sg) / 12);

@@ -297,12 +297,11 @@ public static partial class Roster
             {
                 // Cloning lets the entry be attached to a new parent, since a JsonNode can belong
                 // to only one parent.
-                var e = src[dex.ToString()]?.DeepClone().AsObject() ?? new JsonObject();
-                var cleaned = e;
+                var cleaned = src[dex.ToString()]?.DeepClone().AsObject() ?? new JsonObject();
                 // A species counts as missing when it has no "0" (base-form) entry, even if other
                 // forms have text. Species with no entries at all are left out of "entries" but
                 // still listed in "missing".
-                if (!cleaned.ContainsKey("0")) missing.Add((int)dex);
+                if (!cleaned.ContainsKey("0")) missing.Add(dex);
                 if (cleaned.Count > 0) entries[dex.ToString()] = cleaned;
             }
             var t = Path.Combine(outDir, "text", lang);

@@ -61,13 +61,13 @@ public static class UsumModels
             if (File.Exists(heights))
                 File.Copy(heights, Path.Combine(tmp, "heights.json"), true);
 
-            int out_ = 0; long bytes = 0;
+            int files = 0; long bytes = 0;
             foreach (string f in Directory.EnumerateFiles(tmp, "*", SearchOption.AllDirectories))
-                { out_++; bytes += new FileInfo(f).Length; }
+                { files++; bytes += new FileInfo(f).Length; }
             // Progress stays below 100 until the commit has been made.
             progress.Report(new ExtractEvent("progress", "finish", 99.5));
-            Console.Error.WriteLine($"[models] {made} models, {out_} files, {bytes >> 20} MB, peakRSS={System.Diagnostics.Process.GetCurrentProcess().PeakWorkingSet64 >> 20}MB");
-            Cache.Commit(req.OutDir, req, "models", out_, bytes);
-            progress.Report(new ExtractEvent("done", null, 100, Items: out_));
+            Console.Error.WriteLine($"[models] {made} models, {files} files, {bytes >> 20} MB, peakRSS={System.Diagnostics.Process.GetCurrentProcess().PeakWorkingSet64 >> 20}MB");
+            Cache.Commit(req.OutDir, req, "models", files, bytes);
+            progress.Report(new ExtractEvent("done", null, 100, Items: files));
         }, ct);
 }
