@@ -64,14 +64,14 @@ static class Program
 
     static int Main(string[] args)
     {
-        string rom = Arg(args, "--rom"), out_ = Arg(args, "--out"), only = Arg(args, "--only");
+        string rom = Arg(args, "--rom"), output = Arg(args, "--out"), only = Arg(args, "--only");
         // Leaving out --first means there is no limit on the number of species.
         int first = int.TryParse(Arg(args, "--first"), out var f) ? f : int.MaxValue;
         var range = (Arg(args, "--species") ?? "1-493").Split('-');
         // A single number such as "25" gives lo and hi both equal to 25, because range[^1] is then
         // range[0]. A malformed value throws before the usage check below.
         int lo = int.Parse(range[0]), hi = int.Parse(range[^1]);
-        if (rom == null || out_ == null)
+        if (rom == null || output == null)
         {
             Console.Error.WriteLine("usage: suntool --rom <Pokemon Ultra Sun .3ds (decrypted)> --out <dir> " +
                                     "[--only players|trainers|field|pokemon|maptex] [--first N] [--species A-B]");
@@ -80,8 +80,8 @@ static class Program
         using var ctr = new Ctr(rom);
         if (ctr.Product != Product)
             throw new InvalidDataException(ctr.Product + " is not Pokemon Ultra Sun (" + Product + ").");
-        int n = Export(ctr, out_, only, lo, hi, first, null, default);
-        Console.WriteLine($"wrote {out_} ({n} models)");
+        int n = Export(ctr, output, only, lo, hi, first, null, default);
+        Console.WriteLine($"wrote {output} ({n} models)");
         return 0;
     }
 

@@ -364,7 +364,7 @@ internal static class NdsEnc
         System.Text.Json.Nodes.JsonArray[] rowSets = Enumerable.Range(0, wild.Count).Select(i => HgSets(Parse(wild.Raw(i)))).ToArray();
         var johto = Encounters.Region("johto");
         Dictionary<string, System.Text.Json.Nodes.JsonObject> maps = new();
-        Dictionary<string, System.Text.Json.Nodes.JsonObject> names_ = new();
+        Dictionary<string, System.Text.Json.Nodes.JsonObject> mapNames = new();
         var unmapped = new List<string>();
         var claimed = new HashSet<int>();
         for (int z = 0; z < 540; z++)
@@ -388,7 +388,7 @@ internal static class NdsEnc
                 ["wildFile"] = grass,
                 ["sets"] = HgSets(Parse(wild.Raw(grass))),
             };
-            names_[$"Z{z}"] = new System.Text.Json.Nodes.JsonObject
+            mapNames[$"Z{z}"] = new System.Text.Json.Nodes.JsonObject
             {
                 ["name"] = zone,
                 ["wildFile"] = grass,
@@ -416,7 +416,7 @@ internal static class NdsEnc
                 ("unmapped", Encounters.Arr(unmapped.OrderBy(s => int.Parse(s[1..])))), ("orphanFiles", Encounters.Arr(orphans)),
                 ("note", "keys johto:Z<header index>; wildFile = a/0/3/7 index (several zones may share one); swarm sets = one 100% slot (game replaces grass slot 0); radio sets = hoenn/sinnoh sound replacing grass slots 2,3; fishing slot rates old 60/30/5/4/1, good/super 40/40/15/4/1 (verify)")),
             ["maps"] = Encounters.Sorted(maps),
-            ["mapNames"] = Encounters.Sorted(names_, k => int.Parse(k[1..])),
+            ["mapNames"] = Encounters.Sorted(mapNames, k => int.Parse(k[1..])),
         };
     }
 
